@@ -1,0 +1,37 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using FluentValidation;
+using Requests.API.Application.Models;
+
+namespace Requests.API.Application.Validations
+{
+
+    /// <summary>
+    /// Same field rules as the main field validator, but options are checked without following
+    /// further branches, so nesting stops at one level.
+    /// </summary>
+    public class CreateLogicBranchModelValidator : AbstractValidator<AdditionalFieldModel>
+    {
+        public CreateLogicBranchModelValidator()
+        {
+            RuleFor(x => x.Name)
+                .NotEmpty()
+                .MaximumLength(1000);
+
+            RuleFor(x => x.FieldType)
+                .NotNull();
+
+            // Types 4 and 5 need options here too; the cascade stops on the first failure.
+            RuleFor(x => x.AdditionalFieldOptionModels)
+                .Cascade(CascadeMode.StopOnFirstFailure)
+                .NotEmpty().When(f => f.FieldType == 4 || f.FieldType == 5)
+                .Must(HaveValidLogicBranchOptions());
+        }
+        private Func<IEnumerable<AdditionalFieldOptionModel>, bool> HaveValidLogicBranchOptions()
+        {
+            var validator = new CreateLogicBranchOptionModelValidator();
+            return f => f.All(x => validator.Validate(x).IsValid);
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using FluentValidation;
+using Requests.API.Application.Models;
+
+namespace Requests.API.Application.Validations
+{
+    public class CreateResponseValidator :  AbstractValidator<ResponseModel>
+    {
+        public CreateResponseValidator()
+        {
+            // Rejects a null, empty or default body.
+            RuleFor(x => x.ResponseBody).NotEmpty();
+        }
+    }
+}
