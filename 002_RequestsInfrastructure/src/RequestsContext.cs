@@ -126,13 +126,13 @@ namespace Requests.Infrastructure
 
             // This second model-wide call replaces the one above, so generated keys use
             // CategoriesDBSequenceHiLo, and RequestsDBSequenceHiLo is only declared in the schema.
-            modelBuilder.ForSqlServerUseSequenceHiLo("RequestsDBSequenceHiLo", DEFAULT_SCHEMA);
+            modelBuilder.UseHiLo("RequestsDBSequenceHiLo", DEFAULT_SCHEMA);
 
             modelBuilder.HasSequence<int>("CategoriesDBSequenceHiLo", DEFAULT_SCHEMA)
                 .StartsAt(1)
                 .IncrementsBy(1);
 
-            modelBuilder.ForSqlServerUseSequenceHiLo("CategoriesDBSequenceHiLo", DEFAULT_SCHEMA);
+            modelBuilder.UseHiLo("CategoriesDBSequenceHiLo", DEFAULT_SCHEMA);
         }
 
         /// <summary>

@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using static Requests.API.Application.Models.RequestFilter;
+using EntityLinkWithNewsModels = Requests.API.Application.Models.EntityLinkWithNewsModels;
 
 namespace Requests.API.Application.Abstractions
 {
@@ -33,13 +34,13 @@ namespace Requests.API.Application.Abstractions
         /// submission date ascending and closed requests are hidden.
         /// </summary>
         Task<InmateRequestsPagingModel> GetRequestsInmate(Guid userId, Guid locationId, ERequestFilter? filter, string search = "", int page = 1, int items = 10,
-             InmateRequestsColumns sort = InmateRequestsColumns.SubmissionDate, SortDirection direction = SortDirection.Asc, bool showClosedRequests = false);
+             InmateRequestsColumns sort = InmateRequestsColumns.SubmissionDate, SortDirection direction = SortDirection.Ascending, bool showClosedRequests = false);
         /// <summary>
         /// staffLocIds and locationIds are separate lists. The defaults list all active requests by
         /// creation date ascending, and hasProcessingDeadline defaults to true.
         /// </summary>
         Task<PagingModel<RequestModel>> GetRequestsStaff(List<Guid> staffLocIds, List<Guid> locationIds, Guid userId, bool hasConfidentialPermission = false, int page = 1, int items = 10, string search = "",
-            ERequestFilter filter = ERequestFilter.AllActive, StaffRequestsColumns sort = StaffRequestsColumns.CreationDate, SortDirection direction = SortDirection.Asc, bool hasProcessingDeadline = true);
+            ERequestFilter filter = ERequestFilter.AllActive, StaffRequestsColumns sort = StaffRequestsColumns.SubmissionDate, SortDirection direction = SortDirection.Ascending, bool hasProcessingDeadline = true);
         Task<CategoryModel> GetCategoryById(Guid id);
         Task<SubcategoryDetailsModel> GetSubcategoryById(Guid id);
         Task<SubcategoryValidateModel> GetSubcategoryValidate(Guid id);
@@ -50,14 +51,14 @@ namespace Requests.API.Application.Abstractions
         Task<bool> DeleteCategory(Guid id, Guid userId);
         Task<bool> DeleteWorkflows(Guid subcategoryId, Guid userId);
         Task<CategoryPagingModel> GetCategories(bool hasConfidentialPermission, bool viewByInmate, Guid userId, int page = 1, int items = 10, string search = "",
-            ManageCategoriesColumns sort = ManageCategoriesColumns.CategoryName, SortDirection direction = SortDirection.Asc);
+            ManageCategoriesColumns sort = ManageCategoriesColumns.CategoryName, SortDirection direction = SortDirection.Ascending);
         Task<IEnumerable<InmateCategoryModel>> InmateGetCategories(bool hasConfidentialPermission, Guid userId, Guid locationId);
         /// <summary>
         /// The status type is qualified because the enum lives in Models.Enums. The default is
         /// Active, which is also that enum's zero value.
         /// </summary>
         Task<SubcategoryPagingModel> GetSubCategories(Guid categoryId, int page = 1, int items = 10, string search = "",
-            Models.Enums.SubcategoryStatus status = Models.Enums.SubcategoryStatus.Active, CategoryColumns sort = CategoryColumns.CategoryName, SortDirection direction = SortDirection.Asc);
+            Models.Enums.SubcategoryStatus status = Models.Enums.SubcategoryStatus.Active, CategoryColumns sort = CategoryColumns.CategoryName, SortDirection direction = SortDirection.Ascending);
         /// <summary>
         /// This is synchronous, unlike most of this interface, so implementations return the
         /// sequence without an awaitable.
@@ -78,7 +79,7 @@ namespace Requests.API.Application.Abstractions
         /// descending.
         /// </summary>
         Task<StatusHistoryPagingModel> GetStatusChanges(Guid requestId, int page = 1, int items = 10, string search = "",
-            StatusChangeColumns sort = StatusChangeColumns.Date, SortDirection direction = SortDirection.Desc);
+            StatusChangeColumns sort = StatusChangeColumns.Date, SortDirection direction = SortDirection.Descending);
         Task<Guid?> CreateStatusChange(Guid id, StatusChangeModel statsuChange, Guid userId);
         /// <summary>
         /// assignNote is optional and defaults to null.

@@ -38,7 +38,7 @@ namespace Requests.API.Application.Abstractions
         /// Defaults are page 1, 10 items, sorted by given names ascending.
         /// </summary>
         Task<PagingModel<UserRequestQuotaModel>> GetSupervisedUsers(int page = 1, int items = 10, string search = "",
-            UserQuotaColumns sort = UserQuotaColumns.GivenNames, SortDirection direction = SortDirection.Asc);
+            UserQuotaColumns sort = UserQuotaColumns.GivenNames, SortDirection direction = SortDirection.Ascending);
         Task<UserDetails> GetUserDetails(Guid userId, UserTypeEnum type);
         /// <summary>
         /// Takes the module as a hex string and returns it as an int id.

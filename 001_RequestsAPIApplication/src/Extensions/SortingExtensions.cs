@@ -14,7 +14,7 @@ namespace Requests.API.Application.Extensions
     public static class SortingExtensions
     {
         /// <summary>
-        /// For the Category column with hasProcessingDeadline set, the primary key is the number of
+        /// For the Subcategory column with hasProcessingDeadline set, the primary key is the number of
         /// whole days left before the deadline, and category name is only the tie-breaker. Example:
         /// created on the 10th with a 5-day deadline gives a due date of the 15th; on the 12th that
         /// is 3 days, and on the 17th it is -2. A null ProcessingDeadline counts as 0 days, so the
@@ -32,13 +32,13 @@ namespace Requests.API.Application.Extensions
                 requests = requests.OrderBy(x => x.StatusName);
             else if (direction == SortDirection.Ascending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.FriendlyId)
                 requests = requests.OrderBy(x => x.FriendlyId);
-            else if (direction == SortDirection.Ascending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.CreatedBy)
+            else if (direction == SortDirection.Ascending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.Inmate)
                 requests = requests.OrderBy(x => x.CreatedByName);
-            else if (direction == SortDirection.Ascending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.CreatedDate)
+            else if (direction == SortDirection.Ascending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.SubmissionDate)
                 requests = requests.OrderBy(x => x.CreatedDate);
-            else if (direction == SortDirection.Ascending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.ParentCategory)
-                requests = requests.OrderBy(x => x.ParentCategoryName);
             else if (direction == SortDirection.Ascending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.Category)
+                requests = requests.OrderBy(x => x.ParentCategoryName);
+            else if (direction == SortDirection.Ascending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.Subcategory)
                 if (hasProcessingDeadline)
                     requests = requests.OrderBy(x => x.CreatedDate.AddDays(x.ProcessingDeadline ?? 0).Date
                                                     .Subtract(System.DateTime.Now.Date).Days)
@@ -46,19 +46,19 @@ namespace Requests.API.Application.Extensions
                 else requests = requests.OrderBy(x => x.CategoryName);
             else if (direction == SortDirection.Ascending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.AssignedTo)
                 requests = requests.OrderBy(x => x.AssignedToName);
-            else if (direction == SortDirection.Ascending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.LastModified)
+            else if (direction == SortDirection.Ascending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.DateCancelled)
                 requests = requests.OrderBy(x => x.ModifiedDate);
             else if (direction == SortDirection.Descending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.Status)
                 requests = requests.OrderByDescending(x => x.StatusName);
             else if (direction == SortDirection.Descending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.FriendlyId)
                 requests = requests.OrderByDescending(x => x.FriendlyId);
-            else if (direction == SortDirection.Descending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.CreatedBy)
+            else if (direction == SortDirection.Descending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.Inmate)
                 requests = requests.OrderByDescending(x => x.CreatedByName);
-            else if (direction == SortDirection.Descending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.CreatedDate)
+            else if (direction == SortDirection.Descending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.SubmissionDate)
                 requests = requests.OrderByDescending(x => x.CreatedDate);
-            else if (direction == SortDirection.Descending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.ParentCategory)
-                requests = requests.OrderByDescending(x => x.ParentCategoryName);
             else if (direction == SortDirection.Descending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.Category)
+                requests = requests.OrderByDescending(x => x.ParentCategoryName);
+            else if (direction == SortDirection.Descending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.Subcategory)
                 if (hasProcessingDeadline)
                     requests = requests.OrderByDescending(x => x.CreatedDate.AddDays(x.ProcessingDeadline ?? 0).Date
                                                     .Subtract(System.DateTime.Now.Date).Days)
@@ -66,7 +66,7 @@ namespace Requests.API.Application.Extensions
                 else requests = requests.OrderByDescending(x => x.CategoryName);
             else if (direction == SortDirection.Descending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.AssignedTo)
                 requests = requests.OrderByDescending(x => x.AssignedToName);
-            else if (direction == SortDirection.Descending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.LastModified)
+            else if (direction == SortDirection.Descending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.DateCancelled)
                 requests = requests.OrderByDescending(x => x.ModifiedDate);
             
                 // Sorting is deferred, so the key is worked out against the local clock when the
@@ -137,33 +137,33 @@ namespace Requests.API.Application.Extensions
 
         /// <summary>
         /// CreatedBy and AssignedTo are ordered by the stored values themselves, not by a display
-        /// name. The ParentCategory column reads through Category.ParentCategory, so both must be
-        /// populated on every request. Status and LastModified have no branch here, so choosing
+        /// name. The Category column reads through Category.ParentCategory, so both must be
+        /// populated on every request. Status and DateCancelled have no branch here, so choosing
         /// either returns the input in its incoming order.
         /// </summary>
         public static IEnumerable<Infrastructure.Entities.Request> Sort(this IEnumerable<Infrastructure.Entities.Request> requests, Infrastructure.Models.Enums.StaffRequestsColumns sort, SortDirection direction)
         {
             if (direction == SortDirection.Ascending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.FriendlyId)
                 requests = requests.OrderBy(x => x.FriendlyId);
-            else if (direction == SortDirection.Ascending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.CreatedBy)
+            else if (direction == SortDirection.Ascending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.Inmate)
                 requests = requests.OrderBy(x => x.CreatedBy);
-            else if (direction == SortDirection.Ascending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.CreatedDate)
+            else if (direction == SortDirection.Ascending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.SubmissionDate)
                 requests = requests.OrderBy(x => x.CreatedDate);
-            else if (direction == SortDirection.Ascending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.ParentCategory)
-                requests = requests.OrderBy(x => x.Category.ParentCategory.Name);
             else if (direction == SortDirection.Ascending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.Category)
+                requests = requests.OrderBy(x => x.Category.ParentCategory.Name);
+            else if (direction == SortDirection.Ascending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.Subcategory)
                 requests = requests.OrderBy(x => x.Category.Name);
             else if (direction == SortDirection.Ascending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.AssignedTo)
                 requests = requests.OrderBy(x => x.AssignedTo);
             else if (direction == SortDirection.Descending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.FriendlyId)
                 requests = requests.OrderByDescending(x => x.FriendlyId);
-            else if (direction == SortDirection.Descending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.CreatedBy)
+            else if (direction == SortDirection.Descending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.Inmate)
                 requests = requests.OrderByDescending(x => x.CreatedBy);
-            else if (direction == SortDirection.Descending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.CreatedDate)
+            else if (direction == SortDirection.Descending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.SubmissionDate)
                 requests = requests.OrderByDescending(x => x.CreatedDate);
-            else if (direction == SortDirection.Descending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.ParentCategory)
-                requests = requests.OrderByDescending(x => x.Category.ParentCategory.Name);
             else if (direction == SortDirection.Descending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.Category)
+                requests = requests.OrderByDescending(x => x.Category.ParentCategory.Name);
+            else if (direction == SortDirection.Descending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.Subcategory)
                 requests = requests.OrderByDescending(x => x.Category.Name);
             else if (direction == SortDirection.Descending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.AssignedTo)
                 requests = requests.OrderByDescending(x => x.AssignedTo);
@@ -174,7 +174,7 @@ namespace Requests.API.Application.Extensions
         /// <summary>
         /// A null CreatedBy or AssignedTo sorts as an empty string. Such requests come first in
         /// ascending order and last in descending order. Status, Category and ParentCategory are
-        /// compared as the model holds them. LastModified has no branch here, so choosing it
+        /// compared as the model holds them. DateCancelled has no branch here, so choosing it
         /// returns the input unchanged.
         /// </summary>
         public static IEnumerable<Models.RequestModel> Sort(this IEnumerable<Models.RequestModel> requests, Infrastructure.Models.Enums.StaffRequestsColumns sort, SortDirection direction)
@@ -183,13 +183,13 @@ namespace Requests.API.Application.Extensions
                 requests = requests.OrderBy(x => x.Status);
             else if (direction == SortDirection.Ascending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.FriendlyId)
                 requests = requests.OrderBy(x => x.FriendlyId);
-            else if (direction == SortDirection.Ascending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.CreatedBy)
+            else if (direction == SortDirection.Ascending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.Inmate)
                 requests = requests.OrderBy(x => x.CreatedBy?.DisplayName ?? "");
-            else if (direction == SortDirection.Ascending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.CreatedDate)
+            else if (direction == SortDirection.Ascending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.SubmissionDate)
                 requests = requests.OrderBy(x => x.CreatedDate);
-            else if (direction == SortDirection.Ascending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.ParentCategory)
-                requests = requests.OrderBy(x => x.ParentCategory);
             else if (direction == SortDirection.Ascending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.Category)
+                requests = requests.OrderBy(x => x.ParentCategory);
+            else if (direction == SortDirection.Ascending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.Subcategory)
                 requests = requests.OrderBy(x => x.Category);
             else if (direction == SortDirection.Ascending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.AssignedTo)
                 requests = requests.OrderBy(x => x.AssignedTo?.DisplayName ?? "");
@@ -197,13 +197,13 @@ namespace Requests.API.Application.Extensions
                 requests = requests.OrderByDescending(x => x.Status);
             else if (direction == SortDirection.Descending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.FriendlyId)
                 requests = requests.OrderByDescending(x => x.FriendlyId);
-            else if (direction == SortDirection.Descending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.CreatedBy)
+            else if (direction == SortDirection.Descending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.Inmate)
                 requests = requests.OrderByDescending(x => x.CreatedBy?.DisplayName ?? "");
-            else if (direction == SortDirection.Descending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.CreatedDate)
+            else if (direction == SortDirection.Descending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.SubmissionDate)
                 requests = requests.OrderByDescending(x => x.CreatedDate);
-            else if (direction == SortDirection.Descending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.ParentCategory)
-                requests = requests.OrderByDescending(x => x.ParentCategory);
             else if (direction == SortDirection.Descending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.Category)
+                requests = requests.OrderByDescending(x => x.ParentCategory);
+            else if (direction == SortDirection.Descending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.Subcategory)
                 requests = requests.OrderByDescending(x => x.Category);
             else if (direction == SortDirection.Descending && sort == Infrastructure.Models.Enums.StaffRequestsColumns.AssignedTo)
                 requests = requests.OrderByDescending(x => x.AssignedTo?.DisplayName ?? "");
@@ -282,7 +282,7 @@ namespace Requests.API.Application.Extensions
         {
             if (direction == SortDirection.Ascending && sort == Models.StatusChangeColumns.ChangedBy)
                 statusChanges = statusChanges.OrderBy(x => x.CreatedBy.DisplayName);
-            else if (direction == SortDirection.Ascending && sort == Models.StatusChangeColumns.SubmissionDate)
+            else if (direction == SortDirection.Ascending && sort == Models.StatusChangeColumns.Date)
                 statusChanges = statusChanges.OrderBy(x => x.CreatedDate);
             else if (direction == SortDirection.Ascending && sort == Models.StatusChangeColumns.Notes)
                 statusChanges = statusChanges.OrderBy(x => x.StatusComment);
@@ -290,7 +290,7 @@ namespace Requests.API.Application.Extensions
                 statusChanges = statusChanges.OrderBy(x => x.StatusName);
             else if (direction == SortDirection.Descending && sort == Models.StatusChangeColumns.ChangedBy)
                 statusChanges = statusChanges.OrderByDescending(x => x.CreatedBy.DisplayName);
-            else if (direction == SortDirection.Descending && sort == Models.StatusChangeColumns.SubmissionDate)
+            else if (direction == SortDirection.Descending && sort == Models.StatusChangeColumns.Date)
                 statusChanges = statusChanges.OrderByDescending(x => x.CreatedDate);
             else if (direction == SortDirection.Descending && sort == Models.StatusChangeColumns.Notes)
                 statusChanges = statusChanges.OrderByDescending(x => x.StatusComment);

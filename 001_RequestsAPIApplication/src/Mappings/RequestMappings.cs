@@ -61,13 +61,13 @@ namespace Requests.API.Application.Mappings
             // stays empty when there is no type or no matching lookup delegate.
             if(staffAssignNotes.AssignedToType.HasValue)
             {
-                if(staffAssignNotes.AssignedToType == AssignTypeEnum.Team && getDistGroup != null)
+                if(staffAssignNotes.AssignedToType == AssignTypeEnum.DistributionGroup && getDistGroup != null)
                 {
                     var groupName = getDistGroup(staffAssignNotes.AssignedToId);
                     createdByDisplayName = groupName?.Name ?? string.Empty;
                 }
 
-                if (staffAssignNotes.AssignedToType == AssignTypeEnum.Individual && getUser != null)
+                if (staffAssignNotes.AssignedToType == AssignTypeEnum.User && getUser != null)
                 {
                     var staffName = getUser(staffAssignNotes.AssignedToId);
                     createdByDisplayName = staffName?.DisplayName ?? string.Empty;
@@ -114,7 +114,7 @@ namespace Requests.API.Application.Mappings
 
             // This is the team most recently assigned in the activity log, which may differ from
             // DistributionGroupIdAssignedTo. It is null when no team assignment exists.
-            var lastDistGroup = request.Activities?.Where(x => x.AssignedToType == AssignTypeEnum.Team)
+            var lastDistGroup = request.Activities?.Where(x => x.AssignedToType == AssignTypeEnum.DistributionGroup)
                 .OrderByDescending(x => x.CreatedDate)
                 .Select(x => x.AssignedToId).FirstOrDefault();
 
@@ -213,14 +213,14 @@ namespace Requests.API.Application.Mappings
 
             switch (additionalFields.FieldType)
             {
-                case FieldType.Radio:
+                case FieldType.SingleSelect:
                     // An answer that does not parse as a Guid stays an empty Guid, and the lookup
                     // falls back to an empty string when no option matches.
                     var additionalOptionId = new Guid();
                     Guid.TryParse(answer, out additionalOptionId);
                     submission.Answer = additionalFieldOptions.FirstOrDefault(x => additionalOptionId == x.Id)?.OptionText ?? string.Empty;
                     break;
-                case FieldType.MultipleOption:
+                case FieldType.MultiSelect:
                     // A stored answer that is not a JSON array of Guids gives an empty answer
                     // instead of throwing. Options come out in option-list order, joined with ",
                     // ".
@@ -470,7 +470,7 @@ namespace Requests.API.Application.Mappings
                 Quota = category.Quota,
                 Frequency = category.Frequency,
                 ExpiryDate = category.ExpiryDate,
-                Status = category.ExpiryDate <= DateTime.Now ? SubcategoryStatus.Expired : SubcategoryStatus.Available,
+                Status = category.ExpiryDate <= DateTime.Now ? SubcategoryStatus.Expired : SubcategoryStatus.Active,
                 CreatedOn = category.CreatedDate,
                 CreatedBy = createdBy,
                 AdditionalFields = category.AdditionalFields.Where(f => f.ParentOptionId == null).ToModels(),
@@ -527,7 +527,7 @@ namespace Requests.API.Application.Mappings
                         y.HasLogicBranch
                     })
                 }),
-                Status = category.ExpiryDate <= DateTime.Now ? SubcategoryStatus.Expired : SubcategoryStatus.Available,
+                Status = category.ExpiryDate <= DateTime.Now ? SubcategoryStatus.Expired : SubcategoryStatus.Active,
                 Locations = category.Locations?.Select(x => x.LocationId).ToList(),
                 Groups = category.Groups?.Select(x => x.GroupId).ToList(),
                 Users = category.Individuals?.Select(x => x.UserId).ToList(),
@@ -711,8 +711,8 @@ namespace Requests.API.Application.Mappings
                     // A closed request is Expired only when its elapsed days are strictly greater
                     // than the deadline. Equal to the deadline still counts as Expiring.
                     processingDeadlineStatus = processingTime > processingDeadline.Value
-                        ? EProcessingDeadlineStatus.Expired
-                        : EProcessingDeadlineStatus.Expiring;
+                        ? EProcessingDeadlineStatus.OutDeadline
+                        : EProcessingDeadlineStatus.InDeadline;
                 }
                 else
                 {
@@ -723,8 +723,8 @@ namespace Requests.API.Application.Mappings
                     // Example: created on the 1st with a 3-day deadline, the cutoff is the 5th at
                     // 00:00, so on the 4th it is still Expiring.
                     processingDeadlineStatus = (createdDate.AddDays(processingDeadline.Value + 1).Date > DateTime.Now)
-                        ? EProcessingDeadlineStatus.Expiring
-                        : EProcessingDeadlineStatus.Expired;
+                        ? EProcessingDeadlineStatus.InDeadline
+                        : EProcessingDeadlineStatus.OutDeadline;
                 }
             }
 

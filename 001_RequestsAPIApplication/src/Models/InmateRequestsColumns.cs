@@ -9,6 +9,7 @@ namespace Requests.API.Application.Models
         FriendlyId,
         SubmissionDate,
         Subject,
-        Status
+        Status,
+        LastModified
     }
 }

@@ -10,6 +10,7 @@ using System.Security.Claims;
 using Microsoft.Extensions.DependencyInjection;
 using Requests.API.Setup;
 using Requests.API.Application.Abstractions;
+using Requests.API.Application.Extensions;
 
 namespace Requests.API.Application.Services
 {

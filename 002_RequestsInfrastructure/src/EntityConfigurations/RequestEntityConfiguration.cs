@@ -25,7 +25,7 @@ namespace Requests.Infrastructure.EntityConfigurations
             // blocks and may have gaps.
             builder
                 .Property(p => p.FriendlyId)
-                .ForSqlServerUseSequenceHiLo("RequestsDBSequenceHiLo", "requests");
+                .UseHiLo("RequestsDBSequenceHiLo", "requests");
 
             // Deleted requests are left out of every query unless the filter is ignored
             // explicitly.

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Requests.Infrastructure.Abstractions;
 using Requests.Infrastructure.Entities;
 using Requests.Infrastructure.Entities.Auditing;
-using Requests.Infrastructure.Exceptions;
 using Requests.Infrastructure.Models;
 using Requests.Infrastructure.Models.Enums;
 using Requests.Infrastructure.Queries;
@@ -310,9 +309,9 @@ namespace Requests.Infrastructure.Repository
 
         public async Task<int> GetMaxFriendlyIdAsync()
         {
-            // MaxAsync on a nullable FriendlyId gives null when there are no requests, so the
-            // first caller gets 0.
-            return await _context.Requests.MaxAsync(x => x.FriendlyId) ?? 0;
+            // MaxAsync on FriendlyId taken as nullable gives null when there are no requests, so
+            // the first caller gets 0.
+            return await _context.Requests.MaxAsync(x => (int?)x.FriendlyId) ?? 0;
         }
     }
 }

@@ -74,7 +74,7 @@ namespace Requests.API.Controllers
 
         private IQueryable<object> QueryAll(Type t)
         {
-            var query = _context.GetType().GetMethod("Set")
+            var query = _context.GetType().GetMethod("Set", Type.EmptyTypes)
                                 ?.MakeGenericMethod(t).Invoke(_context, null);
             return ((IQueryable<object>)query).AsNoTracking();
         }

@@ -45,7 +45,7 @@ namespace Requests.API.Controllers
             [FromQuery] int items = 10,
             [FromQuery] string search = "",
             [FromQuery] UserQuotaColumns sort = UserQuotaColumns.GivenNames,
-            [FromQuery] SortDirection direction = SortDirection.Asc)
+            [FromQuery] SortDirection direction = SortDirection.Ascending)
         {
             var userId = User.GetUserId();
             _logger.LogInformation("---- User: {UserId} requested list of all Supervise Users Quota: --- page: {page} --- search term: {search}", userId, page, search);

@@ -10,7 +10,7 @@ using Requests.API.Application.Models.Commands;
 using Requests.API.Application.Models.EntityLinkWithNewsModels;
 using Requests.API.Application.Models.EntityLinkWithNewsModels.Requests;
 using Requests.API.Application.Models.Enums;
-using Requests.API.Application.Models.RequestFilter;
+using static Requests.API.Application.Models.RequestFilter;
 using Requests.Infrastructure.Entities;
 using Requests.Infrastructure.Models.Enums;
 using System;
@@ -76,7 +76,7 @@ namespace Requests.API.Controllers
             [FromQuery] string search = "",
             [FromQuery] SubcategoryStatus status = SubcategoryStatus.Active,
             [FromQuery] CategoryColumns sort = CategoryColumns.CategoryName,
-            [FromQuery] SortDirection direction = SortDirection.Asc)
+            [FromQuery] SortDirection direction = SortDirection.Ascending)
         {
             var userId = User.GetUserId();
             _logger.LogInformation("---- User: {UserId} requested list of all SubCatgories in category: {categoryId} --- page: {page} --- search term: {search}", userId, categoryId, page, search);
@@ -239,8 +239,8 @@ namespace Requests.API.Controllers
             [FromQuery] int items = 10,
             [FromQuery] string search = "",
             [FromQuery] RequestFilter.ERequestFilter filter = RequestFilter.ERequestFilter.AllActive,
-            [FromQuery] StaffRequestsColumns sort = StaffRequestsColumns.CreatedDate,
-            [FromQuery] SortDirection direction = SortDirection.Asc,
+            [FromQuery] StaffRequestsColumns sort = StaffRequestsColumns.SubmissionDate,
+            [FromQuery] SortDirection direction = SortDirection.Ascending,
             [FromQuery] bool hasProcessingDeadline = false,
             [FromBody] List<Guid> locationIds = null)
         {
@@ -276,7 +276,7 @@ namespace Requests.API.Controllers
             [FromQuery] int page = 1,
             [FromQuery] int items = 10,
             [FromQuery] InmateRequestsColumns sort = InmateRequestsColumns.SubmissionDate,
-            [FromQuery] SortDirection direction = SortDirection.Desc,
+            [FromQuery] SortDirection direction = SortDirection.Descending,
             [FromQuery] bool showClosedRequests = false)
         {
             var userId = User.GetUserId();
@@ -381,7 +381,7 @@ namespace Requests.API.Controllers
             [FromQuery] int items = 10,
             [FromQuery] string search = "",
             [FromQuery] ManageCategoriesColumns sort = ManageCategoriesColumns.CategoryName,
-            [FromQuery] SortDirection direction = SortDirection.Asc,
+            [FromQuery] SortDirection direction = SortDirection.Ascending,
             [FromQuery] bool viewByInmate = false)
         {
             var userId = User.GetUserId();

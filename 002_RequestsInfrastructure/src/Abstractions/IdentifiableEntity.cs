@@ -1,0 +1,7 @@
+namespace Requests.Infrastructure.Abstractions
+{
+    public abstract class IdentifiableEntity<T>
+    {
+        public T Id { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace Requests.Infrastructure.Entities
+{
+    public class UserCategory
+    {
+        public Guid Id { get; set; }
+        public Guid CategoryId { get; set; }
+        public Category Category { get; set; }
+        public Guid UserId { get; set; }
+    }
+}

@@ -1,0 +1,62 @@
+using System.Linq;
+using System.Net;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Requests.Tests
+{
+    [Collection("api")]
+    public class ApiStartTests
+    {
+        private readonly ApiFixture _api;
+
+        public ApiStartTests(ApiFixture api) => _api = api;
+
+        [Fact]
+        public async Task Root_redirects_to_swagger_which_lists_every_controller()
+        {
+            var client = _api.Factory.CreateClient(new() { AllowAutoRedirect = false });
+            var root = await client.GetAsync("/");
+            Assert.Equal(HttpStatusCode.Redirect, root.StatusCode);
+            Assert.EndsWith("/swagger", root.Headers.Location.ToString());
+
+            var paths = ((JObject)JObject.Parse(await client.GetStringAsync("/swagger/v1/swagger.json"))["paths"]).Properties().Select(p => p.Name).ToList();
+            foreach (var controller in new[] { "AccessTime", "DataExtraction", "File", "Quota", "Reporting", "Requests", "StatusHistory" })
+                Assert.Contains(paths, p => p.StartsWith($"/api/{controller}/"));
+        }
+
+        [Fact]
+        public async Task Inmate_gets_the_seeded_file_types()
+        {
+            var client = await _api.ClientFor("dan");
+            var types = JArray.Parse(await client.GetStringAsync("api/File/supported")).Select(t => (string)t).ToList();
+            Assert.Contains(".pdf", types);
+        }
+
+        [Fact]
+        public async Task Staff_lists_and_exports_entities()
+        {
+            var client = await _api.ClientFor("alice");
+            var names = JArray.Parse(await client.GetStringAsync("api/DataExtraction/entities")).Select(t => (string)t).ToList();
+            Assert.Contains("Request", names);
+            Assert.Contains("Status", names);
+
+            var file = await client.GetStringAsync("api/DataExtraction/export?entityName=Status");
+            Assert.Matches(@"^Status_\d{8}T\d{6}\.json$", file);
+            var path = System.IO.Path.Combine(_api.ContentRoot, "exports", file);
+            Assert.Contains(JArray.Parse(System.IO.File.ReadAllText(path)), s => (string)s["Name"] == "New");
+            System.IO.File.Delete(path);
+
+            Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("api/DataExtraction/export?entityName=Nothing")).StatusCode);
+        }
+
+        [Fact]
+        public async Task No_token_gives_401_and_an_inmate_on_a_staff_route_gives_403()
+        {
+            Assert.Equal(HttpStatusCode.Unauthorized, (await _api.Factory.CreateClient().GetAsync("api/File/supported")).StatusCode);
+            var inmate = await _api.ClientFor("dan");
+            Assert.Equal(HttpStatusCode.Forbidden, (await inmate.GetAsync("api/DataExtraction/entities")).StatusCode);
+        }
+    }
+}
