@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
@@ -6,6 +7,7 @@ using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Npgsql;
@@ -20,8 +22,9 @@ namespace Requests.Tests
     /// </summary>
     public class ApiFixture : IAsyncLifetime
     {
-        public const string ConnectionString = "Host=localhost;Database=requests_tests;Username=postgres;Password=postgres";
-        public const string StubUrl = "http://127.0.0.1:5105";
+        // Another database and port can be named, so that two runs can go on side by side.
+        public static readonly string ConnectionString = $"Host=localhost;Database={Environment.GetEnvironmentVariable("REQUESTS_TEST_DB") ?? "requests_tests"};Username=postgres;Password=postgres";
+        public static readonly string StubUrl = $"http://127.0.0.1:{Environment.GetEnvironmentVariable("REQUESTS_TEST_STUB_PORT") ?? "5105"}";
 
         public WebApplicationFactory<Program> Factory { get; private set; }
         public HttpClient Stub { get; } = new HttpClient { BaseAddress = new Uri(StubUrl) };
@@ -32,12 +35,10 @@ namespace Requests.Tests
         public async Task InitializeAsync()
         {
             await RecreateDatabaseAsync(ConnectionString);
-            Factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b =>
-            {
-                b.UseSetting("ConnectionStrings:DefaultConnection", ConnectionString);
-                foreach (var key in new[] { "AppSettings:LocationsUrl", "AppSettings:IdentityUrl", "Modules:Messaging:Url", "Modules:Chat:Url", "Modules:Notifications:Url", "FileStorageV2Url" })
-                    b.UseSetting(key, StubUrl);
-            });
+            var settings = new Dictionary<string, string> { ["ConnectionStrings:DefaultConnection"] = ConnectionString };
+            foreach (var key in new[] { "AppSettings:LocationsUrl", "AppSettings:IdentityUrl", "Modules:Messaging:Url", "Modules:Chat:Url", "Modules:Notifications:Url", "FileStorageV2Url" })
+                settings[key] = StubUrl;
+            Factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.ConfigureAppConfiguration(c => c.AddInMemoryCollection(settings)));
             await Program.InitializeDatabaseAsync(Factory.Services);
 
             var root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
@@ -50,10 +51,17 @@ namespace Requests.Tests
             });
             _stub.OutputDataReceived += (_, _) => { };
             _stub.BeginOutputReadLine();
-            for (var i = 0; i < 100; i++)
+            // Started once it signs in a user and has written its distribution groups.
+            for (var i = 0; i < 100; i++, await Task.Delay(200))
             {
-                try { await Stub.GetAsync("/token/alice"); return; }
-                catch (HttpRequestException) { await Task.Delay(200); }
+                try
+                {
+                    await Stub.GetAsync("/token/alice");
+                    await using var connection = new NpgsqlConnection(ConnectionString);
+                    await connection.OpenAsync();
+                    if ((long)await new NpgsqlCommand("SELECT count(*) FROM access.\"DistributionGroups\"", connection).ExecuteScalarAsync() > 0) return;
+                }
+                catch (Exception e) when (e is HttpRequestException || e is PostgresException) { }
             }
             throw new Exception("The services stand-in did not start");
         }
