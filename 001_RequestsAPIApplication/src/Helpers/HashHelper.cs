@@ -1,17 +1,16 @@
 using System;
-using System.Security.Cryptography;
-using System.Text;
+using Requests.Infrastructure.Encryption;
 
 namespace Requests.API.Application.Helpers
 {
     public static class HashHelper
     {
         /// <summary>
-        /// Keyed hash (HMAC-SHA256) of the id, as lower-case hex, so a link carries it instead of the raw id.
+        /// The id encrypted with the key, escaped for a link, so the link carries it instead of the raw id.
         /// </summary>
         public static string EncryptId(Guid id, string key)
         {
-            return Convert.ToHexString(HMACSHA256.HashData(Encoding.UTF8.GetBytes(key), id.ToByteArray())).ToLowerInvariant();
+            return Uri.EscapeDataString(new AesEncryptor(key).Encrypt(id.ToString()));
         }
     }
 }
