@@ -27,9 +27,8 @@ namespace Requests.Infrastructure.Repository
                 isEnableQueryFilter = _context.RequestQuotas.IgnoreQueryFilters();
             }
 
-            // LastOrDefaultAsync without an OrderBy has no defined row order, so "last" is not
-            // guaranteed to be the newest quota; returns null when the user has none.
-            return await isEnableQueryFilter.LastOrDefaultAsync(r => r.UserId == userId);
+            // Returns null when the user has none.
+            return await isEnableQueryFilter.FirstOrDefaultAsync(r => r.UserId == userId);
         }
 
 

@@ -56,6 +56,9 @@ namespace Requests.API
 
             services.AddSingleton<IStringResourceService, StringResourceService>();
             services.AddScoped<IFileService, FileService>();
+            services.AddScoped<IAccessTimeService, AccessTimeService>();
+            services.AddScoped<IQuotaService, QuotaService>();
+            services.AddScoped<IReportingService, ReportingService>();
             services.AddScoped<IRequestService, RequestService>();
             services.AddScoped<ISystemMessageNotificationService, SystemMessageNotificationService>();
             services.AddHostedService<SystemMessagesHostedService>();

@@ -1,0 +1,66 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Http.Json;
+using System.Threading.Tasks;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using Requests.Infrastructure;
+using Requests.Infrastructure.Models.Enums;
+using Xunit;
+
+namespace Requests.Tests
+{
+    [Collection("api")]
+    public class QuotaTests
+    {
+        private static readonly Guid Dan = new Guid("33333333-0000-0000-0000-000000000001");
+        private static readonly Guid Frank = new Guid("33333333-0000-0000-0000-000000000003");
+        private readonly ApiFixture _api;
+
+        public QuotaTests(ApiFixture api) => _api = api;
+
+        [Fact]
+        public async Task Staff_page_their_supervised_users_with_quotas_sorted_and_searched()
+        {
+            var client = await _api.ClientFor("alice");
+            await client.PostAsJsonAsync("api/Quota/update", new { userId = Dan, quota = 4, frequency = 1 });
+
+            var page = JObject.Parse(await client.GetStringAsync("api/Quota/users?items=2&sort=Surname&direction=Descending"));
+            Assert.Equal(3, (int)page["totalCount"]);
+            Assert.Equal(new[] { "Morris", "Laurent" }, page["results"].Select(u => (string)u["lastName"]));
+            Assert.Equal(4, (int)page["results"][0]["quota"]);
+            Assert.Equal(1, (int)page["results"][0]["frequency"]);
+
+            var found = JObject.Parse(await client.GetStringAsync("api/Quota/users?search=hugh"));
+            Assert.Equal("Frank", (string)found["results"].Single()["firstName"]);
+        }
+
+        [Fact]
+        public async Task Update_creates_then_updates_a_quota_and_one_without_frequency_gives_400()
+        {
+            var client = await _api.ClientFor("alice");
+            Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("api/Quota/update", new { userId = Frank, quota = 3, frequency = 1 })).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("api/Quota/update", new { userId = Frank, quota = 5, frequency = 0 })).StatusCode);
+            using (var scope = _api.Factory.Services.CreateScope())
+            {
+                var quota = scope.ServiceProvider.GetRequiredService<RequestsContext>().RequestQuotas.Single(q => q.UserId == Frank);
+                Assert.Equal(5, quota.Quota);
+                Assert.Equal(QuotaFrequency.Day, quota.Frequency);
+            }
+
+            Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("api/Quota/update", new { userId = Frank, quota = 2 })).StatusCode);
+        }
+
+        [Fact]
+        public async Task Delete_removes_a_quota_and_a_user_without_one_gives_404()
+        {
+            var client = await _api.ClientFor("alice");
+            var user = Guid.NewGuid();
+            await client.PostAsJsonAsync("api/Quota/update", new { userId = user, quota = 1, frequency = 2 });
+
+            Assert.Equal(HttpStatusCode.OK, (await client.PostAsync($"api/Quota/delete?userId={user}", null)).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsync($"api/Quota/delete?userId={user}", null)).StatusCode);
+        }
+    }
+}
