@@ -1,6 +1,14 @@
+using System;
 using System.Linq;
 using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Security.Claims;
+using System.Text;
 using System.Threading.Tasks;
+using Microsoft.Extensions.Configuration;
+using Microsoft.IdentityModel.JsonWebTokens;
+using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -49,6 +57,27 @@ namespace Requests.Tests
             System.IO.File.Delete(path);
 
             Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("api/DataExtraction/export?entityName=Nothing")).StatusCode);
+        }
+
+        [Theory]
+        [InlineData("fr", "Aucun horaire d'accès pour ce lieu")]
+        [InlineData("de", "No access time for location")]
+        [InlineData("../appsettings", "No access time for location")]
+        public async Task A_message_is_in_the_language_of_the_token_when_lang_has_its_file(string language, string message)
+        {
+            // Signed here with the API's key, so that the language claim can be any value.
+            var settings = (IConfiguration)_api.Factory.Services.GetService(typeof(IConfiguration));
+            var token = new JsonWebTokenHandler().CreateToken(new SecurityTokenDescriptor
+            {
+                Subject = new ClaimsIdentity(new[] { new Claim("sub", Guid.NewGuid().ToString()), new Claim("role", "staff"), new Claim("language", language) }),
+                SigningCredentials = new SigningCredentials(new SymmetricSecurityKey(Encoding.UTF8.GetBytes(settings["Jwt:Key"])), SecurityAlgorithms.HmacSha256)
+            });
+            var client = _api.Factory.CreateClient();
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+
+            var response = await client.PutAsync($"api/AccessTime/save?locationId={Guid.NewGuid()}", JsonContent.Create(new object[0]));
+            Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
+            Assert.Equal(message, await response.Content.ReadAsStringAsync());
         }
 
         [Fact]
