@@ -754,7 +754,7 @@ namespace Requests.API.Application.Mappings
         /// <summary>
         /// Only the request, body and time are set; userId is not used.
         /// </summary>
-        public static Response MapResponseFromModel(Guid requestId, ResponseModel model, Guid userId)
+        public static Response MapResponseFromModel(Guid requestId, CreateResponseModel model, Guid userId)
         {
             var response = new Response
             {

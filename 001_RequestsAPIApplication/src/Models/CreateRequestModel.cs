@@ -12,10 +12,12 @@ namespace Requests.API.Application.Models
         public bool IsAnonymous { get; set; }
         public bool IsResponseConfidential { get; set; }
         public List<RequestFieldModel> Fields { get; set; }
+        public List<RequestAttachmentModel> RequestAttachments { get; set; }
     }
 
     public class RequestFieldModel
     {
+        public Guid AdditionalFieldId { get; set; }
         public string FieldLabel { get; set; }
         public string FieldValue { get; set; }
     }

@@ -3,7 +3,7 @@ using Requests.API.Application.Models;
 
 namespace Requests.API.Application.Validations
 {
-    public class CreateResponseValidator :  AbstractValidator<ResponseModel>
+    public class CreateResponseValidator :  AbstractValidator<CreateResponseModel>
     {
         public CreateResponseValidator()
         {
