@@ -13,6 +13,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Requests.API.Application.Models.Reports;
 using Requests.Infrastructure;
+using Requests.Infrastructure.Abstractions;
 using Requests.Infrastructure.Entities;
 using Xunit;
 
@@ -37,6 +38,10 @@ namespace Requests.Tests
         /// </summary>
         private async Task<Guid> SeedAsync()
         {
+            using var scope = _api.Factory.Services.CreateScope();
+            var db = scope.ServiceProvider.GetRequiredService<RequestsContext>();
+            // Friendly ids as CreateRequest gives them, after the highest one.
+            var friendlyId = await scope.ServiceProvider.GetRequiredService<IRequestsRepository>().GetMaxFriendlyIdAsync();
             var visits = new Category { CategoryId = Guid.NewGuid(), Name = "Visits", CreatedDate = Today };
             var phone = new Category { CategoryId = Guid.NewGuid(), Name = "Phone credit", CreatedDate = Today };
             var category = new Category { CategoryId = Guid.NewGuid(), Name = $"Report {Guid.NewGuid():N}", CreatedDate = Today, Children = new List<Category> { visits, phone } };
@@ -47,7 +52,7 @@ namespace Requests.Tests
                     history.Add(new StatusChange { StatusId = StatusHelper.StatusIdDict[StatusHelper.RequestStatus.Closed], CreatedDate = Today.AddDays(-closed).AddHours(9), CreatedBy = Alice });
                 return new Request
                 {
-                    RequestId = Guid.NewGuid(), Body = body, CategoryId = subcategory.CategoryId, LocationId = WingA, CreatedBy = Dan, CreatedByName = "Dan Morris",
+                    RequestId = Guid.NewGuid(), FriendlyId = ++friendlyId, Body = body, CategoryId = subcategory.CategoryId, LocationId = WingA, CreatedBy = Dan, CreatedByName = "Dan Morris",
                     CreatedDate = history[0].CreatedDate, CurrentStatusId = history.Last().StatusId, StatusHistory = history
                 };
             }
@@ -59,8 +64,6 @@ namespace Requests.Tests
             var confidential = Add(phone, 1, "Confidential credit");
             confidential.IsConfidential = true;
 
-            using var scope = _api.Factory.Services.CreateScope();
-            var db = scope.ServiceProvider.GetRequiredService<RequestsContext>();
             db.Categories.Add(category);
             db.Requests.AddRange(open, closedRequest, confidential, Add(phone, 20, "Old credit"));
             await db.SaveChangesAsync();
