@@ -34,7 +34,7 @@ namespace Requests.API.Application.Validations
         private Func<IEnumerable<AdditionalFieldOptionModel>, bool> HaveValidAdditionalFieldOptions()
         {
             var validator = new CreateAdditionalFieldOptionModelValidator();
-            return f => f.All(x => validator.Validate(x).IsValid);
+            return f => f == null || f.All(x => validator.Validate(x).IsValid);
         }
     }
 }

@@ -49,7 +49,7 @@ namespace Requests.API.Application.Validations
         private Func<IEnumerable<AdditionalFieldModel>, bool> HaveValidAdditionalFields()
         {
             var validator = new CreateAdditionalFieldModelValidator();
-            return f => f.All(x => validator.Validate(x).IsValid);
+            return f => f == null || f.All(x => validator.Validate(x).IsValid);
         }
     }
 

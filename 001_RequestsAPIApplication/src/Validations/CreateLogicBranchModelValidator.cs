@@ -31,7 +31,7 @@ namespace Requests.API.Application.Validations
         private Func<IEnumerable<AdditionalFieldOptionModel>, bool> HaveValidLogicBranchOptions()
         {
             var validator = new CreateLogicBranchOptionModelValidator();
-            return f => f.All(x => validator.Validate(x).IsValid);
+            return f => f == null || f.All(x => validator.Validate(x).IsValid);
         }
     }
 }

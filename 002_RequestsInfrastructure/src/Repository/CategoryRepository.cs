@@ -192,7 +192,7 @@ namespace Requests.Infrastructure.Repository
                     .ThenInclude(o => o.ChildAdditionalField)
                 .Include(c => c.AdditionalFields)
                 .ThenInclude(f => f.ParentOption)
-                .AsNoTracking();
+                .AsNoTrackingWithIdentityResolution();
 
             if (isIgnoreQueryFilters)
                 query = query.IgnoreQueryFilters();
