@@ -85,18 +85,9 @@ namespace Requests.API.Application.Services
                 throw new BadRequestException(resource.GetLocalizedString("Model is not valid"));
             }
 
-            // Quotas of the subcategory, of its category (over all its subcategories) and of the inmate (over all requests).
-            if (userId.HasValue)
+            if (userId.HasValue && await CheckExceedQuota(subcategory.CategoryId, userId.Value))
             {
-                var parent = _categoryRepository.Get(subcategory.ParentId);
-                var siblingIds = await _categoryRepository.GetSubcategories(parent.CategoryId).Select(c => c.CategoryId).ToListAsync();
-                var userQuota = await _categoryRepository.GetUserRequestQuotaByUserId(userId.Value);
-                if (RequestQuotaReached(userId.Value, subcategory.Quota, subcategory.Frequency, new List<Guid> { subcategory.CategoryId })
-                    || RequestQuotaReached(userId.Value, parent.Quota, parent.Frequency, siblingIds)
-                    || RequestQuotaReached(userId.Value, userQuota?.Quota, userQuota?.Frequency, new List<Guid>()))
-                {
-                    throw new ConflictException(resource.GetLocalizedString("Request quota exceeded"));
-                }
+                throw new ConflictException(resource.GetLocalizedString("Request quota exceeded"));
             }
 
             // A logic-branch field is asked only when the option that opens it is chosen.
@@ -160,9 +151,8 @@ namespace Requests.API.Application.Services
                 .Where(r => statusIds?.Contains(r.CurrentStatusId) ?? (showClosedRequests || !r.IsClosed))
                 .Where(r => string.IsNullOrWhiteSpace(search) || r.FriendlyId.ToString().Contains(search) || r.CategoryName.Contains(search, StringComparison.OrdinalIgnoreCase))
                 .ToRequestModels(updatedIds.Contains).Sort(sort, direction).ToList();
-            var userQuota = await _categoryRepository.GetUserRequestQuotaByUserId(userId);
             return requests.Skip((page - 1) * items).Take(items)
-                .ToInmateRequestsPagingModel(page, items, requests.Count, RequestQuotaReached(userId, userQuota?.Quota, userQuota?.Frequency, new List<Guid>()));
+                .ToInmateRequestsPagingModel(page, items, requests.Count, await CheckExceedQuota(null, userId));
         }
 
         public async Task<PagingModel<RequestModel>> GetRequestsStaff(List<Guid> staffLocIds, List<Guid> locationIds, Guid userId, bool hasConfidentialPermission = false, int page = 1, int items = 10, string search = "", ERequestFilter filter = ERequestFilter.AllActive, StaffRequestsColumns sort = StaffRequestsColumns.SubmissionDate, SortDirection direction = SortDirection.Ascending, bool hasProcessingDeadline = true)
@@ -394,11 +384,5 @@ namespace Requests.API.Application.Services
             var users = wanted.Any() ? (await _usersService.GetUsersAsync(wanted)).ToDictionary(u => u.UserId) : new Dictionary<Guid, UserModel>();
             return id => id is Guid g ? users.GetValueOrDefault(g) ?? new UserModel { UserId = g, DisplayName = string.Empty } : null;
         }
-
-        /// <summary>
-        /// True when a quota is set and the user's requests in its window have reached it.
-        /// </summary>
-        private bool RequestQuotaReached(Guid userId, int? quota, QuotaFrequency? frequency, List<Guid> subcategoryIds) =>
-            quota.HasValue && frequency.HasValue && !_categoryRepository.CheckExceedQuota(userId, frequency.Value, quota.Value, subcategoryIds);
     }
 }
