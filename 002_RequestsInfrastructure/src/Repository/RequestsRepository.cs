@@ -272,8 +272,8 @@ namespace Requests.Infrastructure.Repository
             // Looks statuses up by their stored names, so renaming the "New" or "In Progress" row
             // makes FirstOrDefault return null and the StatusId read throws before any request is
             // touched.
-            var newStatusId = _context.Statuses.Where(x => x.Name.Equals("New")).FirstOrDefault().StatusId;
-            var inProgressStatusId = _context.Statuses.Where(x => x.Name.Equals("In Progress")).FirstOrDefault().StatusId;
+            var newStatusId = _context.Statuses.AsNoTracking().Where(x => x.Name.Equals("New")).FirstOrDefault().StatusId;
+            var inProgressStatusId = _context.Statuses.AsNoTracking().Where(x => x.Name.Equals("In Progress")).FirstOrDefault().StatusId;
             var requests = await _context.Requests.Where(x => x.AssignedTo == staffId && x.CurrentStatusId == inProgressStatusId).ToListAsync();
             requests.ForEach(x =>
             {
