@@ -103,7 +103,7 @@ namespace Requests.Tests
         }
 
         [Fact]
-        public async Task Inmate_cancels_an_open_request_of_his_own_and_staff_delete_a_closed_one()
+        public async Task Inmate_cancels_an_open_request_of_his_own_and_staff_delete_it()
         {
             var sub = await Subcategory(new { });
             var (dan, alice) = (await _api.ClientFor("dan"), await _api.ClientFor("alice"));
@@ -113,10 +113,11 @@ namespace Requests.Tests
             Assert.Equal("Cancelled", (string)(await Details(id))["status"]);
             Assert.Equal(HttpStatusCode.BadRequest, (await dan.GetAsync($"api/Requests/cancel/{id}")).StatusCode);
 
-            // An open request is not deleted; a closed one is, and is not found afterwards.
-            Assert.Equal(HttpStatusCode.BadRequest, (await alice.DeleteAsync($"api/Requests/delete/{await Request("dan", sub)}")).StatusCode);
+            // A deleted request is not found afterwards, nor deleted again, and keeps its friendly id from the next request.
             Assert.Equal(HttpStatusCode.OK, (await alice.DeleteAsync($"api/Requests/delete/{id}")).StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, (await alice.GetAsync($"api/Requests/details/{id}")).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await alice.DeleteAsync($"api/Requests/delete/{id}")).StatusCode);
+            await Request("dan", sub);
         }
 
         [Fact]

@@ -272,8 +272,8 @@ namespace Requests.Infrastructure.Repository
             // Looks statuses up by their stored names, so renaming the "New" or "In Progress" row
             // makes FirstOrDefault return null and the StatusId read throws before any request is
             // touched.
-            var newStatusId = _context.Statuses.AsNoTracking().Where(x => x.Name.Equals("New")).FirstOrDefault().StatusId;
-            var inProgressStatusId = _context.Statuses.AsNoTracking().Where(x => x.Name.Equals("In Progress")).FirstOrDefault().StatusId;
+            var newStatusId = _context.Statuses.Where(x => x.Name.Equals("New")).FirstOrDefault().StatusId;
+            var inProgressStatusId = _context.Statuses.Where(x => x.Name.Equals("In Progress")).FirstOrDefault().StatusId;
             var requests = await _context.Requests.Where(x => x.AssignedTo == staffId && x.CurrentStatusId == inProgressStatusId).ToListAsync();
             requests.ForEach(x =>
             {
@@ -310,8 +310,8 @@ namespace Requests.Infrastructure.Repository
         public async Task<int> GetMaxFriendlyIdAsync()
         {
             // MaxAsync on FriendlyId taken as nullable gives null when there are no requests, so
-            // the first caller gets 0.
-            return await _context.Requests.MaxAsync(x => (int?)x.FriendlyId) ?? 0;
+            // the first caller gets 0. Deleted requests keep their friendly ids, so they count too.
+            return await _context.Requests.IgnoreQueryFilters().MaxAsync(x => (int?)x.FriendlyId) ?? 0;
         }
     }
 }

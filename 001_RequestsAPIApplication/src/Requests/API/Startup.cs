@@ -86,7 +86,8 @@ namespace Requests.API
                     };
                 });
 
-            services.AddControllers().AddNewtonsoftJson();
+            // Controllers return entities, whose navigations point back at each other.
+            services.AddControllers().AddNewtonsoftJson(options => options.SerializerSettings.ReferenceLoopHandling = Newtonsoft.Json.ReferenceLoopHandling.Ignore);
             services.AddFluentValidationAutoValidation();
             services.AddValidatorsFromAssemblyContaining<CreateCategoryValidator>();
             services.AddSwaggerGen();
