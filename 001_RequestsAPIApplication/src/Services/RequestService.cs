@@ -33,7 +33,6 @@ namespace Requests.API.Application.Services
         private readonly IStatusChangeRepository _statusChangeRepository;
         private readonly IActivityLogRepository _activityLogRepository;
         private readonly IUserDefaultLocationRepository _userDefaultLocationRepository;
-        private readonly IQuotaRepository _quotaRepository;
         private readonly IUsersService _usersService;
         private readonly ILocationsService _locationsService;
         private readonly IMessageService _messageService;
@@ -44,7 +43,7 @@ namespace Requests.API.Application.Services
 
         public RequestService(IRequestsRepository requestsRepository, ICategoryRepository categoryRepository, IResponseRepository responseRepository,
             IStatusRepository statusRepository, IStatusChangeRepository statusChangeRepository, IActivityLogRepository activityLogRepository,
-            IUserDefaultLocationRepository userDefaultLocationRepository, IQuotaRepository quotaRepository, IUsersService usersService,
+            IUserDefaultLocationRepository userDefaultLocationRepository, IUsersService usersService,
             ILocationsService locationsService, IMessageService messageService, INotificationService notificationService,
             IFileStorageService fileStorageService, IStringResourceService stringResourceService, ILogger<RequestService> logger)
         {
@@ -55,7 +54,6 @@ namespace Requests.API.Application.Services
             _statusChangeRepository = statusChangeRepository;
             _activityLogRepository = activityLogRepository;
             _userDefaultLocationRepository = userDefaultLocationRepository;
-            _quotaRepository = quotaRepository;
             _usersService = usersService;
             _locationsService = locationsService;
             _messageService = messageService;
@@ -64,7 +62,6 @@ namespace Requests.API.Application.Services
             _stringResourceService = stringResourceService;
             _logger = logger;
         }
-    
 
         #region Categories
 
@@ -357,7 +354,6 @@ namespace Requests.API.Application.Services
                 }
                 return fields;
             }).ToList();
-    
 
         #endregion Categories
 
@@ -725,7 +721,6 @@ namespace Requests.API.Application.Services
             var users = wanted.Any() ? (await _usersService.GetUsersAsync(wanted)).ToDictionary(u => u.UserId) : new Dictionary<Guid, UserModel>();
             return id => id is Guid g ? users.GetValueOrDefault(g) ?? new UserModel { UserId = g, DisplayName = string.Empty } : null;
         }
-    
 
         #endregion Requests
 
@@ -900,7 +895,6 @@ namespace Requests.API.Application.Services
                 await _activityLogRepository.AddActivityLogAsync(new ActivityLog { RequestId = request.RequestId, CreatedDate = DateTime.Now, CreatedBy = userId, Action = action });
             }
         }
-    
 
         #endregion Workflows
     }
