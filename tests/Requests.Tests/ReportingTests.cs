@@ -42,9 +42,11 @@ namespace Requests.Tests
             var db = scope.ServiceProvider.GetRequiredService<RequestsContext>();
             // Friendly ids as CreateRequest gives them, after the highest one.
             var friendlyId = await scope.ServiceProvider.GetRequiredService<IRequestsRepository>().GetMaxFriendlyIdAsync();
-            var visits = new Category { CategoryId = Guid.NewGuid(), Name = "Visits", CreatedDate = Today };
+            // Visits was edited after its closed request came in, which stays with the earlier version, deleted.
+            var visitsBefore = new Category { CategoryId = Guid.NewGuid(), Name = "Visits", CreatedDate = Today, IsDeleted = true };
+            var visits = new Category { CategoryId = Guid.NewGuid(), Name = "Visits", CreatedDate = Today, OriginalCategoryId = visitsBefore.CategoryId, RootOriginalCategoryId = visitsBefore.CategoryId };
             var phone = new Category { CategoryId = Guid.NewGuid(), Name = "Phone credit", CreatedDate = Today };
-            var category = new Category { CategoryId = Guid.NewGuid(), Name = $"Report {Guid.NewGuid():N}", CreatedDate = Today, Children = new List<Category> { visits, phone } };
+            var category = new Category { CategoryId = Guid.NewGuid(), Name = $"Report {Guid.NewGuid():N}", CreatedDate = Today, Children = new List<Category> { visits, phone, visitsBefore } };
             Request Add(Category subcategory, int daysAgo, string body, int? closedDaysAgo = null)
             {
                 var history = new List<StatusChange> { new StatusChange { StatusId = StatusHelper.StatusIdDict[StatusHelper.RequestStatus.New], CreatedDate = Today.AddDays(-daysAgo).AddHours(9), CreatedBy = Dan } };
@@ -59,7 +61,7 @@ namespace Requests.Tests
 
             var open = Add(visits, 2, "Open visit");
             open.AssignedTo = Alice;
-            var closedRequest = Add(visits, 3, "Closed visit", 1);
+            var closedRequest = Add(visitsBefore, 3, "Closed visit", 1);
             closedRequest.Responses = new List<Response> { new Response { ResponseBody = "Booked", CreatedDate = Today.AddDays(-1), CreatedBy = Alice } };
             var confidential = Add(phone, 1, "Confidential credit");
             confidential.IsConfidential = true;

@@ -40,9 +40,10 @@ namespace Requests.API.Application.Services
         public async Task<CsvFile> GetRequestReportCsvAsync(ConfigurationReportModel model, string locale, string language)
         {
             var culture = CultureInfo.GetCultureInfo(locale);
-            var reportType = (ReportType)model.ReportType == ReportType.Summary ? ReportType.Summary : ReportType.Detail;
+            var reportType = (ReportType)model.ReportType;
             var categories = await GetCategories(model.Categories, model.IsSelectedAllCategories);
-            var requests = await GetRequests(categories, model.LocationIds, model.UserIds, model.IsSelectedAllUsers, model.IncludeConfidentialItems);
+            var versions = SubcategoryVersions(categories);
+            var requests = await GetRequests(versions.Keys.ToList(), model.LocationIds, model.UserIds, model.IsSelectedAllUsers, model.IncludeConfidentialItems);
             bool InRange(DateTime date) => IsWithin(date, model.StartDate, model.EndDate);
             RequestSummaryRowModel SummaryRow(string category, string subcategory, Func<Request, bool> isIn)
             {
@@ -62,16 +63,17 @@ namespace Requests.API.Application.Services
                 Name = $"{reportType}Report_{model.StartDate:yyyyMMdd}_{model.EndDate:yyyyMMdd}.csv",
                 ContentType = "text/csv",
                 FileStream = reportType == ReportType.Summary
-                    ? ToCsv(categories.SelectMany(c => c.Children.OrderBy(s => s.Name).Select(s => SummaryRow(c.Name, s.Name, r => r.CategoryId == s.CategoryId))
-                        .Prepend(SummaryRow(c.Name, null, r => c.Children.Any(s => s.CategoryId == r.CategoryId)))), culture)
-                    : ToCsv(await GetDetailRows(requests.Where(r => InRange(r.CreatedDate)).OrderBy(r => r.FriendlyId).ToList(), categories, model.ExportDate, culture, language), culture)
+                    ? ToCsv(categories.SelectMany(c => c.Children.OrderBy(s => s.Name).Select(s => SummaryRow(c.Name, s.Name, r => versions[r.CategoryId].Subcategory == s))
+                        .Prepend(SummaryRow(c.Name, null, r => versions[r.CategoryId].Category == c))), culture)
+                    : ToCsv(await GetDetailRows(requests.Where(r => InRange(r.CreatedDate)).OrderBy(r => r.FriendlyId).ToList(), versions, model.ExportDate, culture, language), culture)
             };
         }
 
         public async Task<CategorySummaryChartModel> GetCategorySummaryChart(ConfigurationChartModel model)
         {
             var categories = await GetCategories(model.Categories, model.IsSelectedAllCategories);
-            var requests = (await GetRequests(categories, model.LocationIds, model.UserIds, model.IsSelectedAllUsers, true))
+            var versions = SubcategoryVersions(categories);
+            var requests = (await GetRequests(versions.Keys.ToList(), model.LocationIds, model.UserIds, model.IsSelectedAllUsers, true))
                 .Where(r => IsWithin(r.CreatedDate, model.StartDate, model.EndDate)).ToList();
 
             return new CategorySummaryChartModel
@@ -80,7 +82,7 @@ namespace Requests.API.Application.Services
                 {
                     CategoryId = c.CategoryId,
                     CategoryName = c.Name,
-                    TotalRequest = requests.Count(r => c.Children.Any(s => s.CategoryId == r.CategoryId))
+                    TotalRequest = requests.Count(r => versions[r.CategoryId].Category == c)
                 }).ToList(),
                 TotalOpenRequest = requests.Count(r => !r.CurrentStatus.IsClosed),
                 TotalClosedRequest = requests.Count(r => r.CurrentStatus.IsClosed),
@@ -98,9 +100,19 @@ namespace Requests.API.Application.Services
                 .OrderBy(c => c.Name).ToListAsync();
         }
 
-        private async Task<List<Request>> GetRequests(List<Category> categories, IEnumerable<Guid> locationIds, IEnumerable<Guid> userIds, bool isSelectedAllUsers, bool includeConfidential)
+        /// <summary>
+        /// The subcategory and category of each id a request may carry: a subcategory's own and those of
+        /// its earlier versions, which an edit keeps, deleted, with their requests.
+        /// </summary>
+        private Dictionary<Guid, (Category Subcategory, Category Category)> SubcategoryVersions(List<Category> categories) =>
+            categories.SelectMany(c => c.Children.SelectMany(s =>
+            {
+                var root = s.RootOriginalCategoryId ?? s.CategoryId;
+                return _categoryRepository.GetCategoryIdsByRootId(root).Append(root).Append(s.CategoryId).Distinct().Select(id => (id, s, c));
+            })).ToDictionary(x => x.id, x => (x.s, x.c));
+
+        private async Task<List<Request>> GetRequests(List<Guid> subcategoryIds, IEnumerable<Guid> locationIds, IEnumerable<Guid> userIds, bool isSelectedAllUsers, bool includeConfidential)
         {
-            var subcategoryIds = categories.SelectMany(c => c.Children).Select(s => s.CategoryId).ToList();
             var locations = (await _locationsService.GetChildrenIds(locationIds.ToList())).Concat(locationIds).ToList();
             var users = userIds?.ToList() ?? new List<Guid>();
             return await _requestsRepository.GetRequests()
@@ -109,10 +121,10 @@ namespace Requests.API.Application.Services
                 .ToListAsync();
         }
 
-        private async Task<List<RequestDetailRowModel>> GetDetailRows(List<Request> requests, List<Category> categories, DateTime exportDate, CultureInfo culture, string language)
+        private async Task<List<RequestDetailRowModel>> GetDetailRows(List<Request> requests, Dictionary<Guid, (Category Subcategory, Category Category)> versions,
+            DateTime exportDate, CultureInfo culture, string language)
         {
             var resource = _stringResourceService.GetResourceWithLangParam(language);
-            var subcategories = categories.SelectMany(c => c.Children.Select(s => (s, c))).ToDictionary(x => x.s.CategoryId);
             var closings = requests.ToDictionary(r => r.RequestId, r => r.CurrentStatus.IsClosed ? r.StatusHistory.Where(s => s.Status.IsClosed).OrderBy(s => s.CreatedDate).LastOrDefault() : null);
             var users = (await _usersService.GetUsersAsync(requests.Select(r => r.CreatedBy).Concat(closings.Values.Select(s => s?.CreatedBy))
                 .Where(id => id.HasValue).Select(id => id.Value).Distinct().ToList())).ToDictionary(u => u.UserId);
@@ -138,8 +150,8 @@ namespace Requests.API.Application.Services
                     InmateName = r.IsAnonymous ? resource.GetLocalizedString("Anonymous") : UserName(r.CreatedBy) ?? r.CreatedByName,
                     InmateLocation = locations.GetValueOrDefault(r.LocationId.Value),
                     SubmissionDate = Date(r.CreatedDate),
-                    Category = subcategories[r.CategoryId].c.Name,
-                    SubCategory = subcategories[r.CategoryId].s.Name,
+                    Category = versions[r.CategoryId].Category.Name,
+                    SubCategory = versions[r.CategoryId].Subcategory.Name,
                     RequestDetail = r.Body,
                     StaffResponse = response?.ResponseBody,
                     ResponseDate = Date(response?.CreatedDate),
