@@ -187,9 +187,9 @@ app.MapGet("/api/users/supervised", (ClaimsPrincipal p, string search, string so
     var found = data.Users.Where(u => !IsStaff(u) && locations.Contains(u.LocationId) && Matches(u, search));
     Func<User, string> column = sort switch
     {
-        "Surname" or "1" => u => u.LastName, "Location" or "2" => u => LocString(u.LocationId), "UserId" or "3" => u => u.UniqueReference, _ => u => u.FirstName
+        "Surname" => u => u.LastName, "Location" => u => LocString(u.LocationId), "UserId" => u => u.UniqueReference, _ => u => u.FirstName
     };
-    var sorted = (direction is "Desc" or "Descending" or "1" ? found.OrderByDescending(column) : found.OrderBy(column)).ToList();
+    var sorted = (direction == "Descending" ? found.OrderByDescending(column) : found.OrderBy(column)).ToList();
     var results = sorted.Skip((page - 1) * items).Take(items).Select(u =>
     {
         var m = UserModel(u);

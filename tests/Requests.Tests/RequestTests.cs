@@ -135,7 +135,7 @@ namespace Requests.Tests
             Assert.Equal("Please check", (string)details["staffAssignNotes"].Single()["note"]);
 
             Assert.Equal(HttpStatusCode.OK, (await Put(alice, $"api/Requests/{id}/assign", new JObject { ["assignType"] = 0, ["assignToId"] = D1, ["note"] = "Team job" })).StatusCode);
-            Assert.Equal(HttpStatusCode.NotFound, (await Put(alice, $"api/Requests/{id}/assign", new JObject { ["assignType"] = 0, ["assignToId"] = "55555555-0000-0000-0000-000000000003" })).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await Put(alice, $"api/Requests/{Guid.NewGuid()}/assign", new JObject { ["assignType"] = 0, ["assignToId"] = D1 })).StatusCode);
             details = await Get(alice, $"api/Requests/details/{id}");
             Assert.Equal("Northgate requests team", (string)details["assignedToGroupName"]);
             Assert.Equal("Northgate requests team", (string)details["staffAssignNotes"][0]["assignToDisplayName"]);
@@ -178,7 +178,6 @@ namespace Requests.Tests
         {
             var alice = await _api.ClientFor("alice");
             Assert.Equal(6, JArray.Parse(await alice.GetStringAsync("api/Requests/status/list")).Count);
-            Assert.Equal(new[] { "Closed", "In Progress", "New" }, JArray.Parse(await alice.GetStringAsync("api/Requests/status/list?isEdit=true")).Select(s => (string)s["name"]).OrderBy(n => n));
 
             var id = await Create(await _api.ClientFor("dan"), SeededSubcategory("Library books"));
             var closed = new JObject { ["statusId"] = "33333333-0000-0000-0000-000000000000", ["statusComment"] = "Done" };

@@ -708,8 +708,8 @@ namespace Requests.API.Application.Mappings
                     // closed on the 3rd at 09:00 gives 2; closed on the 3rd at 11:00 gives 3.
                     var daysDiff = (modifiedDate.Value.Date - createdDate.Date).Days;
                     processingTime = modifiedDate.Value.TimeOfDay <= createdDate.TimeOfDay ? daysDiff : daysDiff + 1; 
-                    // A closed request is Expired only when its elapsed days are strictly greater
-                    // than the deadline. Equal to the deadline still counts as Expiring.
+                    // A closed request is OutDeadline only when its elapsed days are strictly greater
+                    // than the deadline. Equal to the deadline still counts as InDeadline.
                     processingDeadlineStatus = processingTime > processingDeadline.Value
                         ? EProcessingDeadlineStatus.OutDeadline
                         : EProcessingDeadlineStatus.InDeadline;
@@ -719,9 +719,9 @@ namespace Requests.API.Application.Mappings
                     // The remaining count is an absolute value, so an overdue request also gives a
                     // positive number. Use the status to tell overdue from not yet due.
                     processingTimeRemain = CalculateProcessingTimeRemain(createdDate, processingDeadline);
-                    // An open request stays Expiring until midnight after the last allowed day.
+                    // An open request stays InDeadline until midnight after the last allowed day.
                     // Example: created on the 1st with a 3-day deadline, the cutoff is the 5th at
-                    // 00:00, so on the 4th it is still Expiring.
+                    // 00:00, so on the 4th it is still InDeadline.
                     processingDeadlineStatus = (createdDate.AddDays(processingDeadline.Value + 1).Date > DateTime.Now)
                         ? EProcessingDeadlineStatus.InDeadline
                         : EProcessingDeadlineStatus.OutDeadline;

@@ -13,6 +13,7 @@ using Requests.Infrastructure.Models.Enums;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Linq.Expressions;
 using System.Threading.Tasks;
 using EntityLinkWithNewsModels = Requests.API.Application.Models.EntityLinkWithNewsModels;
 using static Requests.API.Application.Authorization.Constants;
@@ -182,7 +183,7 @@ namespace Requests.API.Application.Services
         }
 
         /// <summary>
-        /// Top-level categories; viewByInmate keeps those with an unexpired subcategory.
+        /// Top-level categories.
         /// </summary>
         public async Task<CategoryPagingModel> GetCategories(bool hasConfidentialPermission, bool viewByInmate, Guid userId, int page = 1, int items = 10, string search = "",
             ManageCategoriesColumns sort = ManageCategoriesColumns.CategoryName, SortDirection direction = SortDirection.Ascending)
@@ -190,7 +191,6 @@ namespace Requests.API.Application.Services
             var term = search?.ToLower() ?? "";
             var categories = (await _categoryRepository.GetCategories()
                     .Where(c => c.ParentId == null && (hasConfidentialPermission || !c.IsConfidential) && c.Name.ToLower().Contains(term)).ToListAsync())
-                .Where(c => !viewByInmate || c.Children.Any(s => !(s.ExpiryDate <= DateTime.Now)))
                 .Sort(sort, direction).ToList();
 
             var result = categories.Skip((page - 1) * items).Take(items).ToPagingModel(page, items, categories.Count);
@@ -297,11 +297,19 @@ namespace Requests.API.Application.Services
         /// </summary>
         private async Task<IQueryable<Category>> InmateVisibleSubcategories(Guid userId, Guid locationId, Guid? categoryId = null)
         {
+            return _categoryRepository.GetAllUnexpiredSubcategories(categoryId).Include(c => c.ParentCategory).Where(await OpenToInmate(userId, locationId));
+        }
+
+        /// <summary>
+        /// Whether a subcategory is open to the inmate: to every inmate, or to the inmate's location (or one
+        /// above it), groups or person.
+        /// </summary>
+        private async Task<Expression<Func<Category, bool>>> OpenToInmate(Guid userId, Guid locationId)
+        {
             var locationIds = (await _locationsService.GetParentTreeLocation(new List<Guid> { locationId })).Select(l => l.LocationId).ToList();
             var groupIds = await _usersService.GetGroupsByInmateIds(new List<Guid> { userId });
-            return _categoryRepository.GetAllUnexpiredSubcategories(categoryId).Include(c => c.ParentCategory)
-                .Where(c => c.IsSelectedAllInmate || c.Locations.Any(l => locationIds.Contains(l.LocationId))
-                    || c.Groups.Any(g => groupIds.Contains(g.GroupId)) || c.Individuals.Any(i => i.UserId == userId));
+            return c => c.IsSelectedAllInmate || c.Locations.Any(l => locationIds.Contains(l.LocationId))
+                || c.Groups.Any(g => groupIds.Contains(g.GroupId)) || c.Individuals.Any(i => i.UserId == userId);
         }
 
         private static void ApplyCategoryInput(Category category, CategoryInputModel model, Guid userId)
@@ -548,9 +556,7 @@ namespace Requests.API.Application.Services
 
         public IEnumerable<StatusModel> GetStatuses(Guid userId, bool isEdit = false)
         {
-            // Editing offers only what staff set by hand: cancelling is the inmate's, approving and rejecting the workflow's.
-            var setElsewhere = isEdit ? new[] { StatusIdDict[RequestStatus.Cancelled], StatusIdDict[RequestStatus.Approved], StatusIdDict[RequestStatus.Rejected] } : new Guid[0];
-            return _statusRepository.GetStatuses().Where(s => !setElsewhere.Contains(s.StatusId)).AsEnumerable().Select(s => s.ToModel()).ToList();
+            return _statusRepository.GetStatuses().AsEnumerable().Select(s => s.ToModel()).ToList();
         }
 
         public async Task<StatusHistoryPagingModel> GetStatusChanges(Guid requestId, int page = 1, int items = 10, string search = "", StatusChangeColumns sort = StatusChangeColumns.Date, SortDirection direction = SortDirection.Descending)
@@ -576,15 +582,10 @@ namespace Requests.API.Application.Services
 
         public async Task<bool> AssignRequest(Guid id, AssignTypeEnum assignType, Guid assignToId, Guid userId, string assignNote = null)
         {
-            var resource = _stringResourceService.GetResource();
             var request = await FindRequestAsync(id);
             var startsProgress = false;
             if (assignType == AssignTypeEnum.DistributionGroup)
             {
-                if (!(await _usersService.GetDistGroupsName(new[] { assignToId })).Any())
-                {
-                    throw new NotFoundException(resource.GetLocalizedString("Distribution group not found"));
-                }
                 // A request handed to a team waits there for one of its members.
                 request.DistributionGroupIdAssignedTo = assignToId;
                 request.AssignedTo = null;
@@ -593,19 +594,14 @@ namespace Requests.API.Application.Services
             }
             else
             {
-                var staff = await _usersService.GetUserAsync(assignToId);
-                if (staff?.UserType != UserType.Staff)
-                {
-                    throw new NotFoundException(resource.GetLocalizedString("User not found"));
-                }
                 request.AssignedTo = assignToId;
-                request.AssignedToName = staff.DisplayName;
+                request.AssignedToName = (await _usersService.GetUserAsync(assignToId))?.DisplayName;
                 request.AssignedDateTime = DateTime.Now;
                 // A new request is in progress once someone has it (UpdateRequestsAssignToStaff turns this back).
                 startsProgress = request.CurrentStatusId == StatusIdDict[RequestStatus.New];
                 if (startsProgress)
                 {
-                    await AddRequestStatusChangeAsync(request, new StatusChangeModel { StatusId = StatusIdDict[RequestStatus.InProgress] }.MapStatusChangeFromModel(userId), userId);
+                    await SetRequestStatusAsync(request, StatusIdDict[RequestStatus.InProgress], userId);
                 }
             }
 
@@ -639,7 +635,7 @@ namespace Requests.API.Application.Services
                 request.AssignedDateTime = null;
                 if (request.CurrentStatusId == StatusIdDict[RequestStatus.InProgress])
                 {
-                    await AddRequestStatusChangeAsync(request, new StatusChangeModel { StatusId = StatusIdDict[RequestStatus.New] }.MapStatusChangeFromModel(userId), userId);
+                    await SetRequestStatusAsync(request, StatusIdDict[RequestStatus.New], userId);
                 }
             }
             else if (request.DistributionGroupIdAssignedTo.HasValue)
@@ -682,6 +678,9 @@ namespace Requests.API.Application.Services
             }
             return request;
         }
+
+        private Task SetRequestStatusAsync(Request request, Guid statusId, Guid userId) =>
+            AddRequestStatusChangeAsync(request, new StatusChangeModel { StatusId = statusId }.MapStatusChangeFromModel(userId), userId);
 
         private async Task AddRequestStatusChangeAsync(Request request, StatusChange change, Guid userId)
         {
@@ -727,7 +726,7 @@ namespace Requests.API.Application.Services
         #region Workflows
 
         /// <summary>
-        /// Staff's soft delete; false for a request still open.
+        /// Staff's soft delete.
         /// </summary>
         public async Task<bool> DeleteRequest(Guid id, Guid userId)
         {
@@ -749,7 +748,7 @@ namespace Requests.API.Application.Services
                 throw new NotFoundException(_stringResourceService.GetResource().GetLocalizedString("Request not found"));
             }
             if (!OpenStatusIds.Contains(request.CurrentStatusId)) return false;
-            await AddRequestStatusChangeAsync(request, new StatusChangeModel { StatusId = StatusIdDict[RequestStatus.Cancelled] }.MapStatusChangeFromModel(userId), userId);
+            await SetRequestStatusAsync(request, StatusIdDict[RequestStatus.Cancelled], userId);
             return await _requestsRepository.UnitOfWork.SaveEntitiesAsync();
         }
 
@@ -795,15 +794,13 @@ namespace Requests.API.Application.Services
         /// </summary>
         public async Task<bool> HandleUpdateInmateRequest(Guid staffUserId, RequestLocationModel model)
         {
-            var locationIds = (await _locationsService.GetParentTreeLocation(new List<Guid> { model.LocationId })).Select(l => l.LocationId).ToList();
-            var groupIds = await _usersService.GetGroupsByInmateIds(new List<Guid> { model.InmateId });
+            var isOpen = (await OpenToInmate(model.InmateId, model.LocationId)).Compile();
             // Filters ignored, so that requests under an earlier (deleted) version of their subcategory come too.
             var requests = await _requestsRepository.GetRequestUpdateLocations(model.InmateId).Include(r => r.Category).ThenInclude(c => c.Individuals)
                 .IgnoreQueryFilters().Where(r => !r.IsDeleted && OpenStatusIds.Contains(r.CurrentStatusId)).ToListAsync();
             requests.ForEach(r => r.LocationId = model.LocationId);
 
-            var closing = requests.Where(r => !(r.Category.IsSelectedAllInmate || r.Category.Locations.Any(l => locationIds.Contains(l.LocationId))
-                || r.Category.Groups.Any(g => groupIds.Contains(g.GroupId)) || r.Category.Individuals.Any(i => i.UserId == model.InmateId))).ToList();
+            var closing = requests.Where(r => !isOpen(r.Category)).ToList();
             await CloseRequestsAsync(closing, staffUserId, ActivitiesAsEnum.CloseByLocationUpdated);
             await _requestsRepository.UnitOfWork.SaveEntitiesAsync();
             foreach (var request in closing) await NotifyRequestInmateAsync(request, request.Category.Name, null);
@@ -877,7 +874,7 @@ namespace Requests.API.Application.Services
             if (!approve || request.WorkflowResponses.All(w => w.Status != WorkflowStatus.None))
             {
                 var statusId = StatusIdDict[approve ? RequestStatus.Approved : RequestStatus.Rejected];
-                await AddRequestStatusChangeAsync(request, new StatusChangeModel { StatusId = statusId }.MapStatusChangeFromModel(userId), userId);
+                await SetRequestStatusAsync(request, statusId, userId);
                 trigger = StatusTriggers[statusId];
             }
             request.ModifiedBy = userId;
@@ -891,7 +888,7 @@ namespace Requests.API.Application.Services
         {
             foreach (var request in requests)
             {
-                await AddRequestStatusChangeAsync(request, new StatusChangeModel { StatusId = StatusIdDict[RequestStatus.Closed] }.MapStatusChangeFromModel(userId), userId);
+                await SetRequestStatusAsync(request, StatusIdDict[RequestStatus.Closed], userId);
                 await _activityLogRepository.AddActivityLogAsync(new ActivityLog { RequestId = request.RequestId, CreatedDate = DateTime.Now, CreatedBy = userId, Action = action });
             }
         }
