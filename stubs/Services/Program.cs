@@ -31,21 +31,31 @@ var posted = new ConcurrentDictionary<string, ConcurrentQueue<JsonNode>>();
 void Keep(string kind, JsonNode item) => posted.GetOrAdd(kind, _ => new ConcurrentQueue<JsonNode>()).Enqueue(item.DeepClone());
 IEnumerable<JsonNode> Posted(string kind) => posted.TryGetValue(kind, out var items) ? items : [];
 
-// The identity service's table that RequestQueries joins. It is written once the API has made its schema, since
-// EnsureCreated makes nothing in a database that already holds a table.
+// The identity service's table that RequestQueries joins. It is written once the API has made its database and
+// schema, since EnsureCreated makes nothing in a database that already holds a table.
 var writeDistGroups = Task.Run(async () =>
 {
-    await using var db = new NpgsqlConnection(builder.Configuration.GetConnectionString("DefaultConnection"));
-    await db.OpenAsync();
-    while (await new NpgsqlCommand("SELECT to_regclass('requests.\"Requests\"') IS NULL", db).ExecuteScalarAsync() is true)
-        await Task.Delay(1000);
-    await new NpgsqlCommand("CREATE SCHEMA IF NOT EXISTS access; CREATE TABLE IF NOT EXISTS access.\"DistributionGroups\" (\"Id\" uuid PRIMARY KEY, \"Name\" text)", db).ExecuteNonQueryAsync();
-    foreach (var g in data.DistributionGroups)
+    for (; ; await Task.Delay(1000))
     {
-        var cmd = new NpgsqlCommand("INSERT INTO access.\"DistributionGroups\" (\"Id\", \"Name\") VALUES (@id, @name) ON CONFLICT (\"Id\") DO UPDATE SET \"Name\" = EXCLUDED.\"Name\"", db);
-        cmd.Parameters.AddWithValue("id", g.Id);
-        cmd.Parameters.AddWithValue("name", g.Name);
-        await cmd.ExecuteNonQueryAsync();
+        try
+        {
+            await using var db = new NpgsqlConnection(builder.Configuration.GetConnectionString("DefaultConnection"));
+            await db.OpenAsync();
+            if (await new NpgsqlCommand("SELECT to_regclass('requests.\"Requests\"') IS NULL", db).ExecuteScalarAsync() is true) continue;
+            await new NpgsqlCommand("CREATE SCHEMA IF NOT EXISTS access; CREATE TABLE IF NOT EXISTS access.\"DistributionGroups\" (\"Id\" uuid PRIMARY KEY, \"Name\" text)", db).ExecuteNonQueryAsync();
+            foreach (var g in data.DistributionGroups)
+            {
+                var cmd = new NpgsqlCommand("INSERT INTO access.\"DistributionGroups\" (\"Id\", \"Name\") VALUES (@id, @name) ON CONFLICT (\"Id\") DO UPDATE SET \"Name\" = EXCLUDED.\"Name\"", db);
+                cmd.Parameters.AddWithValue("id", g.Id);
+                cmd.Parameters.AddWithValue("name", g.Name);
+                await cmd.ExecuteNonQueryAsync();
+            }
+            return;
+        }
+        catch (NpgsqlException)
+        {
+            // The API's database is not there yet.
+        }
     }
 });
 
