@@ -6,14 +6,13 @@ using System.Net.Http.Json;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Requests.Tests.StandIn;
 
 namespace Requests.Tests
 {
     [Collection("api")]
     public class AccessTimeTests
     {
-        private static readonly Guid Northgate = new Guid("11111111-0000-0000-0000-000000000002");
-        private static readonly Guid WingA = new Guid("11111111-0000-0000-0000-000000000004");
         private readonly ApiFixture _api;
 
         public AccessTimeTests(ApiFixture api) => _api = api;

@@ -11,15 +11,13 @@ using Requests.Infrastructure;
 using Requests.Infrastructure.Abstractions;
 using Requests.Infrastructure.Entities;
 using Xunit;
+using static Requests.Tests.StandIn;
 
 namespace Requests.Tests
 {
     [Collection("api")]
     public class CategoryTests
     {
-        private static readonly Guid Northgate = new("11111111-0000-0000-0000-000000000002"), WingB = new("11111111-0000-0000-0000-000000000005");
-        private static readonly Guid WingAInmates = new("44444444-0000-0000-0000-000000000001"), SouthfieldTeam = new("55555555-0000-0000-0000-000000000002");
-        private static readonly Guid Dan = new("33333333-0000-0000-0000-000000000001"), Frank = new("33333333-0000-0000-0000-000000000003");
         private static readonly Guid Open = StatusHelper.OpenStatusIds[0], Closed = StatusHelper.StatusIdDict[StatusHelper.RequestStatus.Closed];
         private readonly ApiFixture _api;
         private readonly string _tag = Guid.NewGuid().ToString("N")[..8];
@@ -63,7 +61,7 @@ namespace Requests.Tests
             var sub = await Create(client, $"Sub {_tag}", parent, new
             {
                 locationIds = new[] { Northgate }, groupIds = new[] { WingAInmates }, userIds = new[] { Dan }, quota = 2, frequency = 0, processingDeadline = 5,
-                workflowModels = new[] { new { step = 1, groupId = SouthfieldTeam } },
+                workflowModels = new[] { new { step = 1, groupId = D2 } },
                 additionalFields = new object[]
                 {
                     new { name = "Details", fieldType = 0, isMandatory = true, fieldCharacterLimit = 200 },
@@ -148,7 +146,7 @@ namespace Requests.Tests
             var parent = await Create(client, $"Cat {_tag}");
             var sub = await Create(client, "Sub", parent, new
             {
-                locationIds = new[] { Northgate }, workflowModels = new[] { new { step = 1, groupId = SouthfieldTeam } },
+                locationIds = new[] { Northgate }, workflowModels = new[] { new { step = 1, groupId = D2 } },
                 additionalFields = new[] { new { name = "Pick", fieldType = 4, additionalFieldOptionModels = new[] { new { optionText = "A", hasLogicBranch = true, logicBranchField = new { name = "Why", fieldType = 0 } } } } }
             });
 
@@ -196,7 +194,7 @@ namespace Requests.Tests
             async Task<bool> InWorkflow() => (bool)await Get(client, $"api/Requests/category/{group}/isinworkflow");
 
             Assert.False(await InWorkflow());
-            Assert.True((await client.PutAsync($"api/Requests/subcategory/edit/workflow/{sub}", Json(new[] { new { step = 1, groupId = group }, new { step = 2, groupId = SouthfieldTeam } }))).IsSuccessStatusCode);
+            Assert.True((await client.PutAsync($"api/Requests/subcategory/edit/workflow/{sub}", Json(new[] { new { step = 1, groupId = group }, new { step = 2, groupId = D2 } }))).IsSuccessStatusCode);
             Assert.True(await InWorkflow());
             Assert.Equal(2, (await Get(client, $"api/Requests/subcategory/{sub}"))["categoryWorkflows"].Count());
 

@@ -8,14 +8,13 @@ using Newtonsoft.Json.Linq;
 using Requests.Infrastructure;
 using Requests.Infrastructure.Models.Enums;
 using Xunit;
+using static Requests.Tests.StandIn;
 
 namespace Requests.Tests
 {
     [Collection("api")]
     public class QuotaTests
     {
-        private static readonly Guid Dan = new Guid("33333333-0000-0000-0000-000000000001");
-        private static readonly Guid Frank = new Guid("33333333-0000-0000-0000-000000000003");
         private readonly ApiFixture _api;
 
         public QuotaTests(ApiFixture api) => _api = api;

@@ -16,16 +16,13 @@ using Requests.Infrastructure;
 using Requests.Infrastructure.Abstractions;
 using Requests.Infrastructure.Entities;
 using Xunit;
+using static Requests.Tests.StandIn;
 
 namespace Requests.Tests
 {
     [Collection("api")]
     public class ReportingTests
     {
-        private static readonly Guid Northgate = new Guid("11111111-0000-0000-0000-000000000002");
-        private static readonly Guid WingA = new Guid("11111111-0000-0000-0000-000000000004");
-        private static readonly Guid Alice = new Guid("22222222-0000-0000-0000-000000000001");
-        private static readonly Guid Dan = new Guid("33333333-0000-0000-0000-000000000001");
         private static readonly DateTime Today = DateTime.Today;
         private readonly ApiFixture _api;
 

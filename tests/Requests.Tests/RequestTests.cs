@@ -11,6 +11,7 @@ using Requests.Infrastructure;
 using Requests.Infrastructure.Entities;
 using Requests.Infrastructure.Models.Enums;
 using Xunit;
+using static Requests.Tests.StandIn;
 
 namespace Requests.Tests
 {
@@ -19,7 +20,6 @@ namespace Requests.Tests
     {
         private const string Northgate = "11111111-0000-0000-0000-000000000002", Southfield = "11111111-0000-0000-0000-000000000003";
         private const string Bob = "22222222-0000-0000-0000-000000000002", Dan = "33333333-0000-0000-0000-000000000001";
-        private static readonly Guid D1 = new("55555555-0000-0000-0000-000000000001"), D2 = new("55555555-0000-0000-0000-000000000002");
         private readonly ApiFixture _api;
 
         public RequestTests(ApiFixture api) => _api = api;
@@ -86,7 +86,7 @@ namespace Requests.Tests
             // An inmate at his own request quota (none allowed here, removed again after) is flagged in his list.
             using var scope = _api.Factory.Services.CreateScope();
             var context = scope.ServiceProvider.GetRequiredService<RequestsContext>();
-            var quota = context.RequestQuotas.Add(new UserRequestQuota { UserId = new Guid("33333333-0000-0000-0000-000000000004"), Quota = 0, Frequency = QuotaFrequency.Month }).Entity;
+            var quota = context.RequestQuotas.Add(new UserRequestQuota { UserId = Gina, Quota = 0, Frequency = QuotaFrequency.Month }).Entity;
             context.SaveChanges();
             try
             {

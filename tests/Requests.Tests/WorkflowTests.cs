@@ -10,16 +10,13 @@ using Newtonsoft.Json.Linq;
 using Requests.API.Application.Abstractions;
 using Requests.Infrastructure;
 using Xunit;
+using static Requests.Tests.StandIn;
 
 namespace Requests.Tests
 {
     [Collection("api")]
     public class WorkflowTests
     {
-        private static readonly Guid D1 = new("55555555-0000-0000-0000-000000000001"), D2 = new("55555555-0000-0000-0000-000000000002");
-        private static readonly Guid Bob = new("22222222-0000-0000-0000-000000000002"), Carol = new("22222222-0000-0000-0000-000000000003");
-        private static readonly Guid Eve = new("33333333-0000-0000-0000-000000000002"), Frank = new("33333333-0000-0000-0000-000000000003");
-        private static readonly Guid Northgate = new("11111111-0000-0000-0000-000000000002"), WingB = new("11111111-0000-0000-0000-000000000005"), WingC = new("11111111-0000-0000-0000-000000000006");
         private readonly ApiFixture _api;
 
         public WorkflowTests(ApiFixture api) => _api = api;
