@@ -108,14 +108,16 @@ namespace Requests.Tests
         public async Task Categories_list_is_searched_sorted_paged_and_hides_confidential_ones_without_the_permission()
         {
             var alice = await _api.ClientFor("alice");
-            var b = await Create(alice, $"{_tag} b");
-            await Create(alice, $"{_tag} a");
+            var b = await Create(alice, $"{_tag} b", null, new { quota = 9, frequency = 1 });
+            await Create(alice, $"{_tag} a", null, new { quota = 2, frequency = 1 });
             await Create(alice, $"{_tag} c", null, new { isConfidential = true });
             await Create(alice, "One", b);
             await Create(alice, "Two", b);
 
             var list = await Get(alice, $"api/Requests/category/list?search={_tag.ToUpper()}&sort=NoOfSubcategories&direction=Descending");
             Assert.Equal((3, b, 2), ((int)list["totalCount"], (Guid)list["results"][0]["categoryId"], (int)list["results"][0]["noOfSubcategories"]));
+            foreach (var (direction, order) in new[] { ("Ascending", "c a b"), ("Descending", "b a c") })
+                Assert.Equal(order, string.Join(" ", (await Get(alice, $"api/Requests/category/list?search={_tag}&sort=CategoryQuota&direction={direction}"))["results"].Select(c => ((string)c["name"])[9..])));
 
             var page = await Get(await _api.ClientFor("bob"), $"api/Requests/category/list?search={_tag}&sort=CategoryName&items=1&page=2");
             Assert.Equal((2, 2, $"{_tag} b"), ((int)page["totalCount"], (int)page["totalPages"], (string)page["results"].Single()["name"]));

@@ -226,6 +226,8 @@ namespace Requests.API.Application.Extensions
                 categories = categories.OrderBy(x => x.Children.Count());
             else if (direction == SortDirection.Ascending && sort == Models.ManageCategoriesColumns.AnonymityEnabled)
                 categories = categories.OrderBy(x => x.IsAnonymous);
+            else if (direction == SortDirection.Ascending && sort == Models.ManageCategoriesColumns.CategoryQuota)
+                categories = categories.OrderBy(x => x.Quota);
             else if (direction == SortDirection.Descending && sort == Models.ManageCategoriesColumns.CategoryName)
                 categories = categories.OrderByDescending(x => x.Name);
             else if (direction == SortDirection.Descending && sort == Models.ManageCategoriesColumns.FriendlyId)
@@ -234,6 +236,8 @@ namespace Requests.API.Application.Extensions
                 categories = categories.OrderByDescending(x => x.Children.Count());
             else if (direction == SortDirection.Descending && sort == Models.ManageCategoriesColumns.AnonymityEnabled)
                 categories = categories.OrderByDescending(x => x.IsAnonymous);
+            else if (direction == SortDirection.Descending && sort == Models.ManageCategoriesColumns.CategoryQuota)
+                categories = categories.OrderByDescending(x => x.Quota);
 
             return categories;
         }
