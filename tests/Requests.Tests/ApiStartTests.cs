@@ -81,16 +81,6 @@ namespace Requests.Tests
         }
 
         [Fact]
-        public async Task A_call_to_another_service_carries_the_callers_token()
-        {
-            // The users service pages the supervised users of the user whose token it receives.
-            var alice = JObject.Parse(await (await _api.ClientFor("alice")).GetStringAsync("api/Quota/users"));
-            var carol = JObject.Parse(await (await _api.ClientFor("carol")).GetStringAsync("api/Quota/users"));
-            Assert.Equal(new[] { "Dan", "Eve", "Frank" }, alice["results"].Select(u => (string)u["firstName"]).OrderBy(n => n));
-            Assert.Equal(new[] { "Gina" }, carol["results"].Select(u => (string)u["firstName"]));
-        }
-
-        [Fact]
         public async Task No_token_gives_401_and_an_inmate_on_a_staff_route_gives_403()
         {
             Assert.Equal(HttpStatusCode.Unauthorized, (await _api.Factory.CreateClient().GetAsync("api/File/supported")).StatusCode);

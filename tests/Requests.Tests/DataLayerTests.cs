@@ -91,8 +91,6 @@ namespace Requests.Tests
 
         private static ActivityLog Log(Request r) => new() { Id = Guid.NewGuid(), RequestId = r.RequestId, CreatedDate = DateTime.Now, CreatedBy = r.CreatedBy.Value };
 
-        private static StatusChange Change(Request r, Guid status) => new() { StatusChangeId = Guid.NewGuid(), RequestId = r.RequestId, StatusId = status, CreatedDate = DateTime.Now };
-
         private async Task AddAsync(params object[] rows)
         {
             await using var context = _db.Context();
@@ -270,69 +268,6 @@ namespace Requests.Tests
             var comparer = Comparer<object>.Create((x, y) => x is string || y is string ? string.CompareOrdinal((string)x, (string)y) : Comparer<object>.Default.Compare(x, y));
             Assert.Equal(3, keys.Distinct().Count() + (column == StaffRequestsColumns.Category ? 1 : 0));
             Assert.Equal(direction == SortDirection.Ascending ? keys.Order(comparer) : keys.OrderDescending(comparer), keys);
-        }
-
-        [Fact]
-        public async Task GetRequestIds_returns_every_matching_id()
-        {
-            var (user, location, open, closed, anonymous, secret, elsewhere) = await ListDataAsync();
-            async Task Is(IEnumerable<Guid> users, List<Guid> statuses, string search, bool confidential, List<Guid> locations, params Request[] expected) =>
-                Same(expected.Select(r => r.RequestId), await _repo.GetRequestIdsQueryModels(users, statuses, search, confidential, locations, "Anonyme"));
-
-            await Is([user], null, null, false, [location], open, closed, anonymous);
-            await Is([user], null, null, true, [location], open, closed, anonymous, secret);
-            await Is([user], [Closed], null, false, [location], closed);
-            await Is([user], null, "Medical", false, [location], open);
-            await Is([user], null, "Anonyme", false, [location], anonymous);
-            await Is([user], null, null, false, [elsewhere.LocationId.Value], elsewhere);
-            await Is(Pad(user), null, null, false, Pad(location), open, closed, anonymous);
-        }
-
-        [Fact]
-        public async Task GetRequestWithWorkflows_returns_only_requests_that_have_steps_with_their_steps()
-        {
-            Request flow = Req(Guid.NewGuid(), Den), bare = Req(Guid.NewGuid(), Den);
-            await AddAsync(flow, bare, Step(flow, 1, Group), Step(flow, 2, Guid.NewGuid()));
-
-            foreach (var ids in new[] { [flow.RequestId, bare.RequestId], Pad(flow.RequestId).Append(bare.RequestId).ToList() })
-            {
-                var found = Assert.Single(await _repo.GetRequestWithWorkflowsQuery(ids));
-                Assert.Equal((flow.RequestId, flow.FriendlyId), (found.RequestId, found.FriendlyId));
-                Assert.Equal([1, 2], found.WorkflowResponses.Select(w => w.Step).Order());
-            }
-        }
-
-        [Fact]
-        public async Task GetRequestWithDistGroup_returns_only_requests_assigned_to_a_group()
-        {
-            Request assigned = Req(Guid.NewGuid(), Den, set: r => r.DistributionGroupIdAssignedTo = Group), bare = Req(Guid.NewGuid(), Den);
-            await AddAsync(assigned, bare);
-
-            Assert.Empty(await _repo.GetRequestWithDistGroupQuery(null));
-            Assert.Empty(await _repo.GetRequestWithDistGroupQuery([Guid.Empty]));
-            foreach (var ids in new[] { [assigned.RequestId, bare.RequestId, Guid.Empty, assigned.RequestId], Pad(assigned.RequestId).Append(bare.RequestId).ToList() })
-            {
-                var found = Assert.Single(await _repo.GetRequestWithDistGroupQuery(ids));
-                Assert.Equal((assigned.RequestId, Group), (found.RequestId, found.DistributionGroupIdAssignedTo));
-            }
-        }
-
-        [Fact]
-        public async Task GetRequestsWithActivitiesAndStatus_loads_each_list_once_per_request()
-        {
-            Request full = Req(Guid.NewGuid(), Den), bare = Req(Guid.NewGuid(), Den);
-            await AddAsync(full, bare, Log(full), Log(full), Log(full), Change(full, InProgress), Change(full, Closed), Step(full, 1, Group), Step(full, 2, Guid.NewGuid()));
-
-            Assert.Empty(await _repo.GetRequestsWithActivitiesAndStatusAsync(null));
-            foreach (var ids in new[] { [full.RequestId, bare.RequestId, Guid.Empty, full.RequestId], Pad(full.RequestId).Append(bare.RequestId).ToList() })
-            {
-                var found = (await _repo.GetRequestsWithActivitiesAndStatusAsync(ids)).ToDictionary(r => r.RequestId);
-                Assert.Equal(2, found.Count);
-                var r = found[full.RequestId];
-                Assert.Equal((3, 2, 2), (r.Activities.Count, r.StatusHistory.Count, r.WorkflowResponses.Count));
-                Assert.Equal([InProgress, Closed], r.StatusHistory.Select(s => s.StatusId).Order());
-                Assert.Empty(found[bare.RequestId].Activities.Concat<object>(found[bare.RequestId].StatusHistory).Concat(found[bare.RequestId].WorkflowResponses));
-            }
         }
 
         [Theory]

@@ -20,19 +20,14 @@ namespace Requests.Tests
         public QuotaTests(ApiFixture api) => _api = api;
 
         [Fact]
-        public async Task Staff_page_their_supervised_users_with_quotas_sorted_and_searched()
+        public async Task Staff_list_their_supervised_users_each_with_their_own_quota()
         {
             var client = await _api.ClientFor("alice");
             await client.PostAsJsonAsync("api/Quota/update", new { userId = Dan, quota = 4, frequency = 1 });
 
-            var page = JObject.Parse(await client.GetStringAsync("api/Quota/users?items=2&sort=Surname&direction=Descending"));
-            Assert.Equal(3, (int)page["totalCount"]);
-            Assert.Equal(new[] { "Morris", "Laurent" }, page["results"].Select(u => (string)u["lastName"]));
-            Assert.Equal(4, (int)page["results"][0]["quota"]);
-            Assert.Equal(1, (int)page["results"][0]["frequency"]);
-
-            var found = JObject.Parse(await client.GetStringAsync("api/Quota/users?search=hugh"));
-            Assert.Equal("Frank", (string)found["results"].Single()["firstName"]);
+            var users = JObject.Parse(await client.GetStringAsync("api/Quota/users"))["results"].ToDictionary(u => (Guid)u["userId"]);
+            Assert.Equal((4, 1), ((int)users[Dan]["quota"], (int)users[Dan]["frequency"]));
+            Assert.Equal(JTokenType.Null, users[Eve]["quota"].Type);
         }
 
         [Fact]

@@ -7,13 +7,9 @@ namespace Requests.API.Application.Abstractions
 {
     public interface ILocationsService
     {
-        Task<List<Guid>> GetTreeListFromIdAsync(Guid id);
         Task<List<Guid>> GetChildrenIds(List<Guid> ids);
         Task<LocationModel> GetTopLocation();
-        Task<List<Guid>> GetRelatedLocationIds(List<Guid> ids);
-        Task<List<LocationModel>> GetAllocations();
         Task<List<string>> GetLocationStrings(List<Guid> locationIds);
-        Task<List<Guid>> GetUserLocationTreeContainLocation(Guid locationId, List<Guid> userLocaionIds);
         Task<List<LocationLevelModel>> GetParentTreeLocation(List<Guid> locationIds);
         Task<Guid> GetNearestLocationMatchLocationPrison(Guid locationId);
     }

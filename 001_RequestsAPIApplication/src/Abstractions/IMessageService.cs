@@ -8,7 +8,6 @@ namespace Requests.API.Application.Abstractions
     public interface IMessageService
     {
         Task SendSystemMessage(Trigger trigger, List<Guid> recipientIds, SystemMessageInformation data, bool inmateRemovedAction = false);
-        Task SendMultipleSystemMessage(Trigger trigger, List<Guid> recipientIds, IEnumerable<SystemMessageInformation> models);
         Task RequestsSendAnonymousBulkSystemMessage(Dictionary<int, List<Guid>> requests, Trigger trigger);
     }
 }

@@ -6,21 +6,17 @@ using Requests.Infrastructure.Entities;
 namespace Requests.Infrastructure.Abstractions
 {
     /// <summary>
-    /// Weekdays and each location's submission windows; changes are saved through the unit of work.
+    /// Each location's submission windows; changes are saved through the unit of work.
     /// </summary>
     public interface IAccessTimeRepository
     {
         IUnitOfWork UnitOfWork { get; }
-
-        IQueryable<AccessTime> GetRequestAccessTime();
 
         IQueryable<AccessTimeLocation> GetRequestAccessTimeLocation(Guid locationId);
 
         IQueryable<AccessTimeLocation> GetRequestAccessTimeLocation(List<Guid> locationIds);
 
         void SaveRequestAccessTimeLocation(AccessTimeLocation entity);
-
-        void AddRequestAccessTimeLocation(AccessTimeLocation entity);
 
         void AddRequestAccessTimeLocation(List<AccessTimeLocation> entities);
 

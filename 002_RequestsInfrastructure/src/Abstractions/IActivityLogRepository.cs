@@ -14,10 +14,6 @@ namespace Requests.Infrastructure.Abstractions
 
         Task AddActivityLogAsync(ActivityLog activity);
 
-        Task AddActivitiesLogAsync(List<ActivityLog> activities);
-
-        Task<List<ActivityLog>> GetActivityByRequestId(Guid requestId, ActivitiesAsEnum action);
-
         Task<List<ActivityLog>> GetActivityByRequestId(Guid requestId, List<ActivitiesAsEnum> actions);
     }
 }

@@ -42,19 +42,7 @@ namespace Requests.Infrastructure.Abstractions
 
         Task<Guid> Create(Category entity);
 
-        void Delete(Category entity);
-
-        void Update(Category entity);
-
-        T OriginalValues<T>(T t) where T : class;
-
-        T CurrentValues<T>(T t) where T : class;
-
         Category Get(Guid? id);
-
-        Task<List<Category>> GetCategoriesToDelete(DateTime timeConstant);
-
-        void DeleteCategories(List<Category> categories);
 
         Task<Category> GetCategoryByIdAsync(Guid categoryId, bool isIgnoreQueryFilter = false);
 

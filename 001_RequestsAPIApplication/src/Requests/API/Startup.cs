@@ -66,7 +66,6 @@ namespace Requests.API
             services.AddTransient<HttpClientAuthorizationDelegatingHandler>();
             services.AddHttpClient<ILocationsService, LocationsService>().AddHttpMessageHandler<HttpClientAuthorizationDelegatingHandler>();
             services.AddHttpClient<IUsersService, UsersService>().AddHttpMessageHandler<HttpClientAuthorizationDelegatingHandler>();
-            services.AddHttpClient<IFormattingService, FormattingService>().AddHttpMessageHandler<HttpClientAuthorizationDelegatingHandler>();
             services.AddHttpClient<IMessageService, MessageService>().AddHttpMessageHandler<HttpClientAuthorizationDelegatingHandler>();
             services.AddHttpClient<INotificationService, NotificationService>().AddHttpMessageHandler<HttpClientAuthorizationDelegatingHandler>();
             services.AddHttpClient<IFileStorageService, FileStorageService>().AddHttpMessageHandler<HttpClientAuthorizationDelegatingHandler>();
