@@ -1,6 +1,7 @@
 // Stand-in for the services Requests.API calls over HTTP: identity/users (UsersService, sign-in), locations
 // (LocationsService), messaging and chat (MessageService), notifications (NotificationService) and file storage
-// (FileStorageService), with only the routes that the API's jobs reach. Answers are computed from data.json; what is posted is kept in memory and read back by GET /stub/posted/{kind}.
+// (FileStorageService), with only the routes that the API's jobs reach. Answers are computed from data.json; what is
+// posted is kept in memory and read back by GET /stub/posted/{kind}.
 using System.Collections.Concurrent;
 using System.Security.Claims;
 using System.Text;
