@@ -159,6 +159,7 @@ namespace Requests.Infrastructure.Queries
             if (!lookup.TryGetValue(request.RequestId, out var result))
             {
               result = request;
+              result.StatusName = _encryptor.Decrypt(result.StatusName);
               result.ActivityLogs = new List<ActivityLog>();
               lookup.Add(result.RequestId, result);
             }
