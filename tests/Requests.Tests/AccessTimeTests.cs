@@ -32,8 +32,8 @@ namespace Requests.Tests
         [Fact]
         public async Task Create_gives_the_location_its_week_and_a_second_create_gives_409()
         {
-            var client = await _api.ClientFor("alice");
-            var location = Guid.NewGuid();
+            var client = await _api.ClientFor("carol");
+            var location = Southfield;
             Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync($"api/AccessTime/create?locationId={location}", Week(17))).StatusCode);
             Assert.Equal(HttpStatusCode.Conflict, (await client.PostAsJsonAsync($"api/AccessTime/create?locationId={location}", Week(17))).StatusCode);
 
@@ -42,18 +42,24 @@ namespace Requests.Tests
             Assert.True((bool)week[0]["isClosedAllDay"]);
             Assert.False((bool)week[1]["isClosedAllDay"]);
             Assert.Equal(new DateTime(2024, 1, 1, 17, 0, 0), (DateTime)week[1]["closeSubmissionTime"]);
+
+            // Another location's staff neither read nor create its times.
+            var alice = await _api.ClientFor("alice");
+            Assert.Empty(await List(alice, location));
+            Assert.Equal(HttpStatusCode.Forbidden, (await alice.PostAsJsonAsync($"api/AccessTime/create?locationId={location}", Week(17))).StatusCode);
         }
 
         [Fact]
         public async Task Save_changes_the_times_and_a_location_without_them_gives_404()
         {
             var client = await _api.ClientFor("alice");
-            var location = Guid.NewGuid();
-            await client.PostAsJsonAsync($"api/AccessTime/create?locationId={location}", Week(17));
-            Assert.Equal(HttpStatusCode.OK, (await client.PutAsJsonAsync($"api/AccessTime/save?locationId={location}", Week(12))).StatusCode);
-            Assert.All((await List(client, location)).Single()["accessTimes"], d => Assert.Equal(12, ((DateTime)d["closeSubmissionTime"]).Hour));
+            await client.PostAsJsonAsync($"api/AccessTime/create?locationId={Northgate}", Week(17));
+            Assert.Equal(HttpStatusCode.OK, (await client.PutAsJsonAsync($"api/AccessTime/save?locationId={Northgate}", Week(12))).StatusCode);
+            Assert.All((await List(client, Northgate)).Single()["accessTimes"], d => Assert.Equal(12, ((DateTime)d["closeSubmissionTime"]).Hour));
+            Assert.Equal(HttpStatusCode.Forbidden, (await client.PutAsJsonAsync($"api/AccessTime/save?locationId={Southfield}", Week(12))).StatusCode);
 
-            Assert.Equal(HttpStatusCode.NotFound, (await client.PutAsJsonAsync($"api/AccessTime/save?locationId={Guid.NewGuid()}", Week(12))).StatusCode);
+            await client.DeleteAsync($"api/AccessTime/delete/{Northgate}");
+            Assert.Equal(HttpStatusCode.NotFound, (await client.PutAsJsonAsync($"api/AccessTime/save?locationId={Northgate}", Week(12))).StatusCode);
         }
 
         [Fact]
@@ -63,6 +69,7 @@ namespace Requests.Tests
             await client.PostAsJsonAsync($"api/AccessTime/create?locationId={Northgate}", Week(17));
             Assert.Contains(JArray.Parse(await client.GetStringAsync("api/AccessTime/list/all")), l => (Guid)l["locationId"] == Northgate);
 
+            Assert.Equal(HttpStatusCode.Forbidden, (await client.DeleteAsync($"api/AccessTime/delete/{Southfield}")).StatusCode);
             Assert.Equal(HttpStatusCode.OK, (await client.DeleteAsync($"api/AccessTime/delete/{Northgate}")).StatusCode);
             Assert.Empty(JArray.Parse(await client.GetStringAsync("api/AccessTime/list/all")));
         }
@@ -70,7 +77,7 @@ namespace Requests.Tests
         [Fact]
         public async Task Inmate_gets_todays_access_time_of_their_location()
         {
-            var staff = await _api.ClientFor("alice");
+            var staff = await _api.ClientFor("bob");
             await staff.PostAsJsonAsync($"api/AccessTime/create?locationId={WingA}", Week(17));
 
             var today = JObject.Parse(await (await _api.ClientFor("dan")).GetStringAsync("api/AccessTime/accesstimetoday"));

@@ -67,15 +67,16 @@ namespace Requests.Tests
         {
             // Signed here with the API's key, so that the language claim can be any value.
             var settings = (IConfiguration)_api.Factory.Services.GetService(typeof(IConfiguration));
+            var location = Guid.NewGuid();
             var token = new JsonWebTokenHandler().CreateToken(new SecurityTokenDescriptor
             {
-                Subject = new ClaimsIdentity(new[] { new Claim("sub", Guid.NewGuid().ToString()), new Claim("role", "staff"), new Claim("language", language) }),
+                Subject = new ClaimsIdentity(new[] { new Claim("sub", Guid.NewGuid().ToString()), new Claim("role", "staff"), new Claim("staff_location_ids", location.ToString()), new Claim("language", language) }),
                 SigningCredentials = new SigningCredentials(new SymmetricSecurityKey(Encoding.UTF8.GetBytes(settings["Jwt:Key"])), SecurityAlgorithms.HmacSha256)
             });
             var client = _api.Factory.CreateClient();
             client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
-            var response = await client.PutAsync($"api/AccessTime/save?locationId={Guid.NewGuid()}", JsonContent.Create(new object[0]));
+            var response = await client.PutAsync($"api/AccessTime/save?locationId={location}", JsonContent.Create(new object[0]));
             Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
             Assert.Equal(message, await response.Content.ReadAsStringAsync());
         }

@@ -85,6 +85,8 @@ namespace Requests.Tests
             }
 
             Assert.Equal(HttpStatusCode.NotFound, (await Post(client, "Orphan", Guid.NewGuid())).StatusCode);
+            var branchless = new { additionalFields = new[] { new { name = "Pick", fieldType = 4, additionalFieldOptionModels = new[] { new { optionText = "A", hasLogicBranch = true } } } } };
+            Assert.Equal(HttpStatusCode.BadRequest, (await Post(client, "Branchless", parent, branchless)).StatusCode);
         }
 
         [Fact]

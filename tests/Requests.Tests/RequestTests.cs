@@ -5,6 +5,8 @@ using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Requests.Infrastructure;
@@ -74,6 +76,11 @@ namespace Requests.Tests
             Assert.Equal(0, (int)(await Staff(alice, "filter=Closed"))["totalCount"]);
             Assert.Equal(0, (int)(await Staff(alice, "filter=All", $"[\"{Southfield}\"]"))["totalCount"]);
             Assert.Equal(0, (int)(await Staff(await _api.ClientFor("carol"), "filter=All", "[]"))["totalCount"]);
+            // A locations service that fails leaves the list without the top location's name.
+            using var noLocations = _api.Factory.WithWebHostBuilder(b => b.ConfigureAppConfiguration(c => c.AddInMemoryCollection(new Dictionary<string, string> { ["AppSettings:LocationsUrl"] = ApiFixture.StubUrl + "/none" })));
+            var failing = noLocations.CreateClient();
+            failing.DefaultRequestHeaders.Authorization = alice.DefaultRequestHeaders.Authorization;
+            Assert.Equal(2, (int)(await Staff(failing, "filter=All", "[]"))["totalCount"]);
 
             var mine = await Get(dan, $"api/Requests/list/inmate?search={name}&sort=FriendlyId&direction=Ascending");
             Assert.Equal(new[] { first, second }, mine["results"].Select(r => (Guid)r["requestId"]));
@@ -82,6 +89,7 @@ namespace Requests.Tests
             var inCategory = await Get(alice, $"api/Requests/{sub}/list");
             Assert.Equal(2, (int)inCategory["totalCount"]);
             Assert.Equal("Health", (string)inCategory["parent"]);
+            Assert.Equal(HttpStatusCode.Forbidden, (await dan.GetAsync($"api/Requests/{sub}/list")).StatusCode);
 
             // An inmate at his own request quota (none allowed here, removed again after) is flagged in his list.
             using var scope = _api.Factory.Services.CreateScope();
@@ -165,6 +173,11 @@ namespace Requests.Tests
             Assert.Null((string)list["results"][0]["staffNote"]);
             Assert.Equal("Alice Walker", (string)list["results"][0]["createdBy"]["displayName"]);
             Assert.Equal("Internal", (string)(await Get(alice, $"api/Requests/response/details/{responseId}"))["staffNote"]);
+            // An inmate gets the inmate view whatever the flag says, and only of his own requests.
+            Assert.Null((string)(await Get(dan, $"api/Requests/response/details/{responseId}?viewByInmate=false"))["staffNote"]);
+            var eve = await _api.ClientFor("eve");
+            Assert.Equal(HttpStatusCode.NotFound, (await eve.GetAsync($"api/Requests/response/details/{responseId}")).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await eve.GetAsync($"api/Requests/response/{id}/list")).StatusCode);
 
             var friendlyId = (string)(await Get(dan, $"api/Requests/details/{id}"))["friendlyId"];
             var messages = JArray.Parse(await _api.Stub.GetStringAsync("/stub/posted/system-messages"));

@@ -7,7 +7,7 @@ namespace Requests.Tests
     /// </summary>
     public static class StandIn
     {
-        public static readonly Guid Northgate = new("11111111-0000-0000-0000-000000000002"), WingA = new("11111111-0000-0000-0000-000000000004"),
+        public static readonly Guid Northgate = new("11111111-0000-0000-0000-000000000002"), Southfield = new("11111111-0000-0000-0000-000000000003"), WingA = new("11111111-0000-0000-0000-000000000004"),
             WingB = new("11111111-0000-0000-0000-000000000005"), WingC = new("11111111-0000-0000-0000-000000000006");
         public static readonly Guid Alice = new("22222222-0000-0000-0000-000000000001"), Bob = new("22222222-0000-0000-0000-000000000002"),
             Carol = new("22222222-0000-0000-0000-000000000003");

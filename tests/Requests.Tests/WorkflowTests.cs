@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -122,6 +125,7 @@ namespace Requests.Tests
         {
             var sub = await Subcategory(new { });
             var ids = new[] { await Request("frank", sub), await Request("frank", sub) };
+            Assert.Equal(HttpStatusCode.Forbidden, (await (await _api.ClientFor("dan")).DeleteAsync($"api/Requests/{Frank}/close")).StatusCode);
             Assert.Equal(HttpStatusCode.OK, (await (await _api.ClientFor("alice")).DeleteAsync($"api/Requests/{Frank}/close")).StatusCode);
             foreach (var id in ids) Assert.Equal(("Closed", true), ((string)(await Details(id))["status"], (bool)(await Details(id))["isClosed"]));
         }
@@ -147,6 +151,7 @@ namespace Requests.Tests
             Assert.True((await alice.PutAsync($"api/Requests/{id}/assign", Json(new { assignType = 1, assignToId = Carol }))).IsSuccessStatusCode);
             Assert.Equal("In Progress", (string)(await Details(id))["status"]);
 
+            Assert.Equal(HttpStatusCode.Forbidden, (await (await _api.ClientFor("dan")).GetAsync($"api/Requests/assignto/{Carol}")).StatusCode);
             Assert.Contains(await Get(alice, $"api/Requests/assignto/{Carol}"), r => (Guid)r["requestId"] == id);
             var details = await Details(id);
             Assert.Equal(("New", true), ((string)details["status"], (bool)details["isAssignedToNull"]));
@@ -189,10 +194,19 @@ namespace Requests.Tests
             }
 
             var friendlyId = (string)(await Details(id))["friendlyId"];
-            var recipients = JArray.Parse(await _api.Stub.GetStringAsync("/stub/posted/chat-messages"))
+            async Task<string[]> Recipients() => JArray.Parse(await _api.Stub.GetStringAsync("/stub/posted/chat-messages"))
                 .Where(m => (string)m["Body"] == "Request {0} has reached its processing deadline." && JArray.Parse((string)m["Parameters"]).Single().ToString() == friendlyId)
-                .Select(m => (string)m["RecipientIds"].Single()).Distinct().OrderBy(r => r);
-            Assert.Equal(new[] { "22222222-0000-0000-0000-000000000001", Bob.ToString(), Carol.ToString() }, recipients);
+                .Select(m => (string)m["RecipientIds"].Single()).OrderBy(r => r).ToArray();
+            var recipients = await Recipients();
+            Assert.Equal(new[] { "22222222-0000-0000-0000-000000000001", Bob.ToString(), Carol.ToString() }, recipients.Distinct());
+
+            // The chat module sends them with the messaging module switched off as well.
+            using (var chatOnly = _api.Factory.WithWebHostBuilder(b => b.ConfigureAppConfiguration(c => c.AddInMemoryCollection(new Dictionary<string, string> { ["Modules:Messaging:Active"] = "false" }))))
+            using (var scope = chatOnly.Services.CreateScope())
+            {
+                await scope.ServiceProvider.GetRequiredService<ISystemMessageNotificationService>().DequeueSystemMessages();
+            }
+            Assert.Equal(recipients.Length + 3, (await Recipients()).Length);
         }
     }
 }

@@ -67,7 +67,7 @@ namespace Requests.API.Application.Abstractions
         Task<IEnumerable<InmateCategoryModel>> InmateGetAllSubcategories(Guid userId, Guid locationId, Guid? id = null);
         Task<List<AdditionalFieldModel>> GetAdditionalFields(Guid subcategoyId);
         Task<bool> CheckExceedQuota(Guid? categoryId, Guid userId);
-        Task<ResponseModel> GetResponseById(Guid id, bool viewForInmate = false);
+        Task<ResponseModel> GetResponseById(Guid id, Guid userId, bool viewForInmate = false);
         Task<Guid?> CreateResponse(Guid requestId, CreateResponseModel response, Guid userId, bool hasConfidentialPermission);
         Task<PagingModel<ResponseModel>> GetResponses(Guid requestId, Guid userId, bool viewByInmate, int page = 1, int items = 10, string search = "");
         /// <summary>

@@ -51,9 +51,8 @@ namespace Requests.API.Application.Mappings
         public static StaffAssignNotesModel ToStaffNotesModel(this ActivityLog staffAssignNotes, Func<Guid?, UserModel> getUser, Func<Guid?, GroupDto> getDistGroup)
         {
             // Despite its name, this holds the creator's display name and goes into
-            // CreatedByDisplayName. getUser is called here without a null check, while the
-            // Individual branch below checks it.
-            var AssignToDisplayName = getUser(staffAssignNotes.CreatedBy).DisplayName ?? string.Empty;
+            // CreatedByDisplayName; a creator that the lookup does not find gives an empty name.
+            var AssignToDisplayName = getUser(staffAssignNotes.CreatedBy)?.DisplayName ?? string.Empty;
             var createdByDisplayName = string.Empty;
 
             // The assignee name comes from the group lookup for Team and the user lookup for
@@ -523,7 +522,7 @@ namespace Requests.API.Application.Mappings
                     x.ParentOptionId,
                     Options = x.AdditionalFieldsOptions?.Select(y => new
                     {
-                        x =  y.OptionText, 
+                        y.OptionText,
                         y.HasLogicBranch
                     })
                 }),

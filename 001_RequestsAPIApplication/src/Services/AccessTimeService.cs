@@ -28,7 +28,7 @@ namespace Requests.API.Application.Services
         }
 
         public async Task<IEnumerable<AccessTimeLocationModel>> GetRequestAccessTime(Guid locationId, List<Guid> staffLocationIds) =>
-            ToLocationModels(await _accessTimeRepository.GetRequestAccessTimeLocation(locationId).ToListAsync());
+            ToLocationModels(await _accessTimeRepository.GetRequestAccessTimeLocation(locationId).Where(x => staffLocationIds.Contains(x.LocationId)).ToListAsync());
 
         public async Task<IEnumerable<AccessTimeLocationModel>> GetAllAccessTimeForStaff(List<Guid> staffLocationIds) =>
             ToLocationModels(await _accessTimeRepository.GetRequestAccessTimeLocation(staffLocationIds).ToListAsync());

@@ -63,14 +63,13 @@ namespace Requests.API.Application.Services
 
             string result = await response.Content.ReadAsStringAsync();
 
-            // On a non-success status the model is null and the member access below throws a
-            // NullReferenceException; only a successful response produces a LocationModel.
+            // On a non-success status the model is null, which gives an empty id and no name.
             var model = response.IsSuccessStatusCode ? JsonConvert.DeserializeObject<TopLocationModel>(result) : null;
 
             return new LocationModel
             {
-                LocationId = model.LocationId,
-                Name = model.LocationName
+                LocationId = model?.LocationId ?? Guid.Empty,
+                Name = model?.LocationName
             };
         }
 

@@ -43,14 +43,13 @@ namespace Requests.API.Application.Services
         {
             _messagingOn = config.GetValue<bool>("Modules:Messaging:Active");
             _chatOn = config.GetValue<bool>("Modules:Chat:Active");
-            // The HTTP client, repository and string resource are assigned only when messaging is
-            // active. The chat path also uses _httpClient and _repository, so with chat on and
-            // messaging off they stay null.
+            // The HTTP client and repository serve both paths; the string resource is read only
+            // when messaging is active.
+            _httpClient = httpClient;
+            _repository = systemMessageRepository;
             if (_messagingOn)
             {
-                _httpClient = httpClient;
                 _messagingUrl = config.GetValue<string>("Modules:Messaging:Url") + "/api";
-                _repository = systemMessageRepository;
                 resource = stringResourceService.GetResource();
             }
             if (_chatOn)
@@ -152,10 +151,11 @@ namespace Requests.API.Application.Services
             // Guarded by the chat flag alone; a null requests dictionary throws here.
             if (!_chatOn || !requests.Any()) return;
 
-            // Not null-checked: a missing template leads to a NullReferenceException when its Text
-            // is read inside the per-recipient try, which logs it for each recipient and
-            // continues.
             var systemMessage = await _repository.GetSystemMessage((int)trigger);
+            if (systemMessage == null)
+            {
+                throw new Exception(_stringResourceService.GetResource().GetLocalizedString("No system message defined for") + " " + trigger.ToString());
+            }
             var messagesToSend = new List<SystemMessageModel>();
 
             foreach (var request in requests)

@@ -513,10 +513,10 @@ namespace Requests.API.Application.Services
             return result.Items.ToRequestModels(await _locationsService.GetTopLocation(), resource, groupNames).ToPagingModel(page, items, result.TotalCount);
         }
 
-        public async Task<ResponseModel> GetResponseById(Guid id, bool viewForInmate = false)
+        public async Task<ResponseModel> GetResponseById(Guid id, Guid userId, bool viewForInmate = false)
         {
             var response = await _responseRepository.GetAsync(id);
-            if (response == null) return null;
+            if (response == null || (viewForInmate && (await _requestsRepository.GetRequestAsync(response.RequestId, false))?.CreatedBy != userId)) return null;
             var model = response.ToModel(await UsersByIdAsync(new[] { response.CreatedBy }));
             if (viewForInmate) model.StaffNote = null;
             return model;

@@ -19,6 +19,7 @@ namespace Requests.API.Application.Validations
             When(x => x.HasLogicBranch, () =>
             {
                 RuleFor(x => x.LogicBranchField)
+                    .Cascade(CascadeMode.StopOnFirstFailure)
                     .NotNull()
                     .Must(HaveValidLogicBranch());
 

@@ -111,6 +111,7 @@ namespace Requests.API.Controllers
         {
             var userId = User.GetUserId();
             _logger.LogInformation("---- User: {UserId} requested to update Request access time", userId);
+            if (!User.GetStaffLocationIds().Contains(locationId)) return Forbid();
             try
             {
                 var response = await _accessTimeService.SaveRequestAccessTime(models, locationId);
@@ -146,6 +147,7 @@ namespace Requests.API.Controllers
         {
             var userId = User.GetUserId();
             _logger.LogInformation("---- User: {UserId} requested to create Request access time", userId);
+            if (!User.GetStaffLocationIds().Contains(locationId)) return Forbid();
             try
             {
                 var response = await _accessTimeService.CreateRequestAccessTime(models, locationId);
@@ -178,6 +180,7 @@ namespace Requests.API.Controllers
         {
             var userId = User.GetUserId();
             _logger.LogInformation("---- User: {UserId} Requested to delete Request access time", userId);
+            if (!User.GetStaffLocationIds().Contains(locationId)) return Forbid();
             try
             {
                 var response = await _accessTimeService.DeleteRequestAccessTime(locationId);

@@ -295,6 +295,7 @@ namespace Requests.API.Controllers
         /// Get list of all Requests in given Category
         /// </summary>
         [HttpGet]
+        [Authorize(Roles = Role.staff)]
         [ProducesResponseType(200)]
         [ProducesResponseType(404)]
         [Route("{categoryId}/list")]
@@ -331,7 +332,7 @@ namespace Requests.API.Controllers
             [FromQuery] int items = 10,
             [FromQuery] string search = "")
         {
-            Guid userId = new Guid();
+            var userId = User.GetUserId();
             _logger.LogInformation("---- User: {UserId} requested list of all Requests in Category: {categoryId} --- page: {page} --- search term: {search}", userId, categoryId, page, search);
 
             if (page < 1) page = 1;
@@ -997,6 +998,7 @@ namespace Requests.API.Controllers
 
             if (page < 1) page = 1;
             if (items < 0) items = 10;
+            if (User.IsInRole(Role.inmate)) viewByInmate = true;
 
             var responses = await _requestService.GetResponses(requestId, userId, viewByInmate, page, items, search);
             if (responses == null) return NotFound();
@@ -1015,8 +1017,9 @@ namespace Requests.API.Controllers
         {
             var userId = User.GetUserId();
             _logger.LogInformation("---- User: {UserId} requested details of Response: {id}", userId, id);
+            if (User.IsInRole(Role.inmate)) viewByInmate = true;
 
-            var request = await _requestService.GetResponseById(id, viewByInmate);
+            var request = await _requestService.GetResponseById(id, userId, viewByInmate);
             if (request == null) return NotFound();
             return Ok(request);
         }
@@ -1176,6 +1179,7 @@ namespace Requests.API.Controllers
             try
             {
                 var isIntegration = User.CheckIntegrationClientId();
+                if (!isIntegration && !User.IsInRole(Role.staff)) return Forbid();
                 _logger.LogInformation(
                    (isIntegration ?
                    "--- IntegrationApi:" : "--- User:")
@@ -1415,7 +1419,7 @@ namespace Requests.API.Controllers
         /// Update the requests assigned to the given staff
         /// </summary>
         [HttpGet]
-        [Authorize]
+        [Authorize(Roles = Role.staff)]
         [ProducesResponseType(200)]
         [Route("assignto/{staffId}")]
         #region
