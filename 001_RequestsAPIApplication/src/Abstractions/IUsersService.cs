@@ -22,10 +22,9 @@ namespace Requests.API.Application.Abstractions
         Task<List<string>> GetGroupNames(IEnumerable<Guid> groupIds);
         Task<bool> CheckStaffInDistributionGroup(Guid distributionGroupId);
         /// <summary>
-        /// The parameter is named userId but takes a list of ids to exclude. activeOnly narrows the
-        /// result.
+        /// Takes the ids of the users to exclude. activeOnly narrows the result.
         /// </summary>
-        Task<List<UserModel>> GetAllUsersExcludedAsync(UserType filter, bool activeOnly, List<Guid> userId);
+        Task<List<UserModel>> GetAllUsersExcludedAsync(UserType filter, bool activeOnly, List<Guid> excludedUserIds);
         Task<List<GroupDto>> GetGroupByIds(IEnumerable<Guid> groupIds);
         /// <summary>
         /// ignoreQueryFilter defaults to false, so normal query filtering applies unless a caller

@@ -50,26 +50,24 @@ namespace Requests.API.Application.Mappings
 
         public static StaffAssignNotesModel ToStaffNotesModel(this ActivityLog staffAssignNotes, Func<Guid?, UserModel> getUser, Func<Guid?, GroupDto> getDistGroup)
         {
-            // Despite its name, this holds the creator's display name and goes into
-            // CreatedByDisplayName; a creator that the lookup does not find gives an empty name.
-            var AssignToDisplayName = getUser(staffAssignNotes.CreatedBy)?.DisplayName ?? string.Empty;
-            var createdByDisplayName = string.Empty;
+            // A creator that the lookup does not find gives an empty name.
+            var createdByDisplayName = getUser(staffAssignNotes.CreatedBy)?.DisplayName ?? string.Empty;
+            var assignToDisplayName = string.Empty;
 
             // The assignee name comes from the group lookup for Team and the user lookup for
-            // Individual. It is named createdByDisplayName but goes into AssignToDisplayName. It
-            // stays empty when there is no type or no matching lookup delegate.
+            // Individual. It stays empty when there is no type or no matching lookup delegate.
             if(staffAssignNotes.AssignedToType.HasValue)
             {
                 if(staffAssignNotes.AssignedToType == AssignTypeEnum.DistributionGroup && getDistGroup != null)
                 {
-                    var groupName = getDistGroup(staffAssignNotes.AssignedToId);
-                    createdByDisplayName = groupName?.Name ?? string.Empty;
+                    var group = getDistGroup(staffAssignNotes.AssignedToId);
+                    assignToDisplayName = group?.Name ?? string.Empty;
                 }
 
                 if (staffAssignNotes.AssignedToType == AssignTypeEnum.User && getUser != null)
                 {
-                    var staffName = getUser(staffAssignNotes.AssignedToId);
-                    createdByDisplayName = staffName?.DisplayName ?? string.Empty;
+                    var staffUser = getUser(staffAssignNotes.AssignedToId);
+                    assignToDisplayName = staffUser?.DisplayName ?? string.Empty;
                 }
             }
 
@@ -79,11 +77,11 @@ namespace Requests.API.Application.Mappings
                 AssignTo = staffAssignNotes.AssignedToId,
                 AssignToType = staffAssignNotes.AssignedToType ?? (AssignTypeEnum?)null,
                 CreatedBy = staffAssignNotes.CreatedBy,
-                CreatedByDisplayName = AssignToDisplayName,
+                CreatedByDisplayName = createdByDisplayName,
                 CreatedDate = staffAssignNotes.CreatedDate,
                 Note = staffAssignNotes.AssignNote ?? string.Empty,
                 RequestId = staffAssignNotes.RequestId,
-                AssignToDisplayName = createdByDisplayName
+                AssignToDisplayName = assignToDisplayName
             };
         }
 
@@ -93,16 +91,16 @@ namespace Requests.API.Application.Mappings
                                            bool canEdit = true,
                                            Func<Guid?, GroupDto> getDistGroup = null)
         {
-            var implementUser = getUser(request.CreatedBy);
+            var createdByUser = getUser(request.CreatedBy);
             // Only activity entries with a note become staff notes, newest first. A null
             // Activities collection gives null here, not an empty list.
             var staffNotes = request.Activities?.Where(x => !string.IsNullOrEmpty(x.AssignNote)).Select(x => ToStaffNotesModel(x, getUser, getDistGroup)).OrderByDescending(x => x.CreatedDate).ToList();
 
             // Deactivated anonymous accounts get a localized label. The check trims the name
             // before an exact comparison. It changes the UserModel that getUser returned.
-            if(implementUser != null && implementUser.DisplayName.Trim() == "Anonymous (Deactivated)")
+            if(createdByUser != null && createdByUser.DisplayName.Trim() == "Anonymous (Deactivated)")
             {
-                implementUser.DisplayName = resource.GetLocalizedString("Anonymous (Deactivated)");
+                createdByUser.DisplayName = resource.GetLocalizedString("Anonymous (Deactivated)");
             }
 
             // CurrentStatus and Category, with its ParentCategory, must be loaded. They are read

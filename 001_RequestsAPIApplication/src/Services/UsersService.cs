@@ -42,8 +42,8 @@ namespace Requests.API.Application.Services
         public async Task<IReadOnlyList<UserModel>> GetAllUsersInLocationsAsync(UserType userType, IEnumerable<Guid> locationIds, string search = "") =>
             await PostAsync($"{_identityUrl}/users/{userType}/locations/search", new { LocationIds = locationIds, Search = search }, new List<UserModel>());
 
-        public Task<List<UserModel>> GetAllUsersExcludedAsync(UserType filter, bool activeOnly, List<Guid> userId) =>
-            PostAsync($"{_identityUrl}/users/{filter}/excluded?activeOnly={activeOnly}", userId, new List<UserModel>());
+        public Task<List<UserModel>> GetAllUsersExcludedAsync(UserType filter, bool activeOnly, List<Guid> excludedUserIds) =>
+            PostAsync($"{_identityUrl}/users/{filter}/excluded?activeOnly={activeOnly}", excludedUserIds, new List<UserModel>());
 
         public Task<PagingModel<UserRequestQuotaModel>> GetSupervisedUsers(int page, int items, string search, UserQuotaColumns sort, SortDirection direction) =>
             GetAsync($"{_identityUrl}/users/supervised?page={page}&items={items}&search={Uri.EscapeDataString(search ?? "")}&sort={sort}&direction={direction}",

@@ -78,7 +78,7 @@ namespace Requests.Infrastructure.Abstractions
         /// </summary>
         IQueryable<Request> GetRequestsToDelete(DateTime timeConstant);
 
-        void DeleteRequests(List<Request> events);
+        void DeleteRequests(List<Request> requests);
 
         /// <summary>
         /// Get the auditing logs to be cleared.

@@ -17,7 +17,7 @@ namespace Requests.Infrastructure.Abstractions
         /// <summary>
         /// The returned query is not executed until enumerated, so callers can narrow it first.
         /// </summary>
-        IQueryable<StatusChange> GetStatusChanges(Guid Id);
+        IQueryable<StatusChange> GetStatusChanges(Guid requestId);
 
         Task<Guid> Create(StatusChange entity);
 

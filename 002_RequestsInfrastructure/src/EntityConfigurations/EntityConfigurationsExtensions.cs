@@ -19,13 +19,13 @@ namespace Requests.Infrastructure.EntityConfigurations
         /// </summary>
         public static PropertyBuilder<T> Encrypt<T>(this PropertyBuilder<T> prop, IEncryptor encryptor) where T : new()
         {
-            Expression<System.Func<T, string>> exp =
+            Expression<System.Func<T, string>> toProvider =
                         x => encryptor.Encrypt(x.ToString());
 
-            Expression<System.Func<string, T>> exp1 =
+            Expression<System.Func<string, T>> fromProvider =
                         x => encryptor.Decrypt(x).ChangeType<T>();
 
-            return prop.HasConversion(exp, exp1);
+            return prop.HasConversion(toProvider, fromProvider);
         }
 
         private static T ChangeType<T>(this object obj) =>

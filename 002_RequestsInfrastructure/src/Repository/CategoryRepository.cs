@@ -251,7 +251,7 @@ namespace Requests.Infrastructure.Repository
 
         public async Task<Entities.Category> GetCategoryByIdAsync(Guid categoryId, bool isIgnoreQueryFilter = false)
         {
-            var wf = _context.Categories
+            var query = _context.Categories
                     .Include(c => c.Locations)
                     .Include(c => c.Groups)
                     .Include(c => c.Individuals)
@@ -261,9 +261,9 @@ namespace Requests.Infrastructure.Repository
                       .ThenInclude(a => a.AdditionalFieldsOptions)
                     .Include(c => c.RequestWorkflows)
                     .Where(c => c.CategoryId == categoryId);
-            if (isIgnoreQueryFilter) wf = wf.IgnoreQueryFilters();
+            if (isIgnoreQueryFilter) query = query.IgnoreQueryFilters();
 
-            return await wf.FirstOrDefaultAsync();
+            return await query.FirstOrDefaultAsync();
         }
 
         public void DeleteAdditionalFields(List<AdditionalField> additionalFields)

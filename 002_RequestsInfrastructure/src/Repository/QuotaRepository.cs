@@ -20,15 +20,15 @@ namespace Requests.Infrastructure.Repository
 
         public async Task<UserRequestQuota> GetUserRequestQuotaAsync(Guid userId, bool isIgnoreQueryFilters = false)
         {
-            IQueryable<UserRequestQuota> isEnableQueryFilter = _context.RequestQuotas;
+            IQueryable<UserRequestQuota> query = _context.RequestQuotas;
             if (isIgnoreQueryFilters)
             {
                 // Also returns rows hidden by the default query filters.
-                isEnableQueryFilter = _context.RequestQuotas.IgnoreQueryFilters();
+                query = _context.RequestQuotas.IgnoreQueryFilters();
             }
 
             // Returns null when the user has none.
-            return await isEnableQueryFilter.FirstOrDefaultAsync(r => r.UserId == userId);
+            return await query.FirstOrDefaultAsync(r => r.UserId == userId);
         }
 
 

@@ -52,9 +52,9 @@ namespace Requests.Infrastructure.Repository
                 .AsNoTracking();
         }
 
-        public IQueryable<Request> GetRequestsByCategoryIds(List<Guid> categoryId)
+        public IQueryable<Request> GetRequestsByCategoryIds(List<Guid> categoryIds)
         {
-            return _context.Requests.Where(r => categoryId.Contains(r.CategoryId)).Include(x => x.StatusHistory).ThenInclude(x => x.Status);
+            return _context.Requests.Where(r => categoryIds.Contains(r.CategoryId)).Include(x => x.StatusHistory).ThenInclude(x => x.Status);
         }
 
         public IQueryable<Request> GetRequestsByCreated(Guid createdBy)

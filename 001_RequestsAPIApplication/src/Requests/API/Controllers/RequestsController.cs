@@ -392,9 +392,9 @@ namespace Requests.API.Controllers
             if (page < 1) page = 1;
             if (items < 0) items = 10;
 
-            var requests = await _requestService.GetCategories(hasRequestsConfidentialPermission, viewByInmate, userId, page, items, search, sort, direction);
-            if (requests == null) return NotFound();
-            return Ok(requests);
+            var categories = await _requestService.GetCategories(hasRequestsConfidentialPermission, viewByInmate, userId, page, items, search, sort, direction);
+            if (categories == null) return NotFound();
+            return Ok(categories);
         }
 
         [HttpGet]
@@ -435,8 +435,8 @@ namespace Requests.API.Controllers
             var hasRequestsConfidentialPermission = User.HasStaffPermission(StaffPermissions.RequestsConfidential);
             _logger.LogInformation("---- User: {UserId} requested list of all Categories.", userId);
 
-            var requests = await _requestService.InmateGetCategories(hasRequestsConfidentialPermission, userId, locationId);
-            return Ok(requests);
+            var categories = await _requestService.InmateGetCategories(hasRequestsConfidentialPermission, userId, locationId);
+            return Ok(categories);
         }
 
         /// <summary>
@@ -1019,9 +1019,9 @@ namespace Requests.API.Controllers
             _logger.LogInformation("---- User: {UserId} requested details of Response: {id}", userId, id);
             if (User.IsInRole(Role.inmate)) viewByInmate = true;
 
-            var request = await _requestService.GetResponseById(id, userId, viewByInmate);
-            if (request == null) return NotFound();
-            return Ok(request);
+            var response = await _requestService.GetResponseById(id, userId, viewByInmate);
+            if (response == null) return NotFound();
+            return Ok(response);
         }
 
         /// <summary>
@@ -1208,8 +1208,8 @@ namespace Requests.API.Controllers
 
             try
             {
-                CategoryModel request = await _requestService.GetCategoryById(id);
-                return Ok(request);
+                CategoryModel category = await _requestService.GetCategoryById(id);
+                return Ok(category);
             }
             catch (NotFoundException exception)
             {
@@ -1233,8 +1233,8 @@ namespace Requests.API.Controllers
 
             try
             {
-                SubcategoryDetailsModel request = await _requestService.GetSubcategoryById(id);
-                return Ok(request);
+                SubcategoryDetailsModel subcategory = await _requestService.GetSubcategoryById(id);
+                return Ok(subcategory);
             }
             catch (NotFoundException exception)
             {
@@ -1260,8 +1260,8 @@ namespace Requests.API.Controllers
 
             try
             {
-                SubcategoryValidateModel request = await _requestService.GetSubcategoryValidate(id);
-                return Ok(request);
+                SubcategoryValidateModel validation = await _requestService.GetSubcategoryValidate(id);
+                return Ok(validation);
             }
             catch (NotFoundException exception)
             {
@@ -1457,8 +1457,8 @@ namespace Requests.API.Controllers
 
             try
             {
-                var request = await _requestService.GetArticleEntityDetailsById(id);
-                return Ok(request);
+                var articleEntity = await _requestService.GetArticleEntityDetailsById(id);
+                return Ok(articleEntity);
             }
             catch (NotFoundException exception)
             {
