@@ -75,7 +75,7 @@ namespace Requests.API.Application.Mappings
             {
                 Id = staffAssignNotes.Id,
                 AssignTo = staffAssignNotes.AssignedToId,
-                AssignToType = staffAssignNotes.AssignedToType ?? (AssignTypeEnum?)null,
+                AssignToType = staffAssignNotes.AssignedToType,
                 CreatedBy = staffAssignNotes.CreatedBy,
                 CreatedByDisplayName = createdByDisplayName,
                 CreatedDate = staffAssignNotes.CreatedDate,

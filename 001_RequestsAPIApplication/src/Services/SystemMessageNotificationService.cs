@@ -88,8 +88,7 @@ namespace Requests.API.Application.Services
                     var distGroups = await _usersService.GetDistGroupsNameAnon(groups);
                     foreach (var group in distGroups)
                     {
-                        staffContacts.UnionWith(
-                            group.Users.Select(u => u));
+                        staffContacts.UnionWith(group.Users);
                     }
                 }
             }

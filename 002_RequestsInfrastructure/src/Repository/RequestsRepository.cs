@@ -299,7 +299,7 @@ namespace Requests.Infrastructure.Repository
         /// </summary>
         public IQueryable<ActivityLog> GetAssignedDistGroupLogs(Guid requestId)
         {
-            return _context.ActivityLogs.Where(x => x.RequestId == requestId && x.Action == (int)Entities.Auditing.Action.Assigned && x.AssignedToType == (int)AssignTypeEnum.DistributionGroup).AsNoTracking().OrderByDescending(x => x.CreatedDate);
+            return _context.ActivityLogs.Where(x => x.RequestId == requestId && x.Action == (int)Entities.Auditing.Action.Assigned && x.AssignedToType == AssignTypeEnum.DistributionGroup).AsNoTracking().OrderByDescending(x => x.CreatedDate);
         }
 
         public IQueryable<SupportedFileType> GetSupportedFileType()

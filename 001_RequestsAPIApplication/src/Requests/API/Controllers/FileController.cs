@@ -32,7 +32,7 @@ namespace Requests.API.Controllers
         /// <response code="200">List of file mime types</response>
         [HttpGet]
         [Authorize(Roles = "inmate")]
-        [ProducesResponseType((int)StatusCodes.Status200OK)]
+        [ProducesResponseType(StatusCodes.Status200OK)]
         [Route("supported")]
         public async Task<ActionResult<List<string>>> GetSupportedFileTypes()
         {

@@ -38,7 +38,7 @@ namespace Requests.API.Controllers
         /// <response code="401">User is not authorized</response>
         [HttpGet]
         [Authorize(Roles = "staff")]
-        [ProducesResponseType((int)StatusCodes.Status200OK)]
+        [ProducesResponseType(StatusCodes.Status200OK)]
         [Route("users")]
         public async Task<ActionResult<PagingModel<UserRequestQuotaModel>>> GetSupervisedUsersQuota(
             [FromQuery] int page = 1,
