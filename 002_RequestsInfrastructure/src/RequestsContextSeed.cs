@@ -40,8 +40,7 @@ namespace Requests.Infrastructure
             {
                 // Ids 0 to 6 line up with System.DayOfWeek, where Sunday is 0, and names are
                 // stored in lower case.
-                var init = DayInWeek();
-                await context.AccessTimes.AddRangeAsync(init);
+                await context.AccessTimes.AddRangeAsync(DayInWeek());
             }
 
             //This thing right here seeds that not installed states
@@ -142,7 +141,7 @@ namespace Requests.Infrastructure
 
                     // Example: 12 messages in the file and 11 stored means all 11 are deleted and
                     // 12 are inserted.
-                    if (data.Count is var count && count != records.Count)
+                    if (data.Count != records.Count)
                     {
                         context.SystemMessages.RemoveRange(records);
                         context.SystemMessages.AddRange(data);

@@ -39,9 +39,7 @@ namespace Requests.API.Application.Authorization
                     request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", extAuthHeader);
 
                     request.Headers.Remove("Ext-Authorization");
-                    var responseMessage = await base.SendAsync(request, cancellationToken);
-
-                    return responseMessage;
+                    return await base.SendAsync(request, cancellationToken);
                 }
             }
 
@@ -73,8 +71,7 @@ namespace Requests.API.Application.Authorization
                 }
             }
 
-            var returnedResponseMessage = await base.SendAsync(request, cancellationToken);
-            return returnedResponseMessage;
+            return await base.SendAsync(request, cancellationToken);
         }
 
         async Task<string> GetToken()

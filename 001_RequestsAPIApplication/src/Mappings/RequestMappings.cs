@@ -602,7 +602,7 @@ namespace Requests.API.Application.Mappings
 
         public static AdditionalFieldModel ToLogicBranchModel(this AdditionalField childAdditionalField)
         {
-            var model = new AdditionalFieldModel
+            return new AdditionalFieldModel
             {
                 Id = childAdditionalField.Id,
                 Name = childAdditionalField.Name,
@@ -616,8 +616,6 @@ namespace Requests.API.Application.Mappings
                         OptionText = x.OptionText
                     }).ToList()
             };
-
-            return model;
         }
 
         public static Category MapCategoryFromModel(this CategoryInputModel model, Guid userId)
@@ -663,8 +661,7 @@ namespace Requests.API.Application.Mappings
 
             // Same rule as CalculateProcessingTimeRemain: calendar days to the due date, taken as
             // an absolute value, so an overdue request also gives a positive count.
-            var result = Math.Abs((request.CreatedDate.AddDays(request.Category.ProcessingDeadline.Value).Date - DateTime.Now.Date).Days);
-            return Convert.ToInt32(result);
+            return Math.Abs((request.CreatedDate.AddDays(request.Category.ProcessingDeadline.Value).Date - DateTime.Now.Date).Days);
         }
 
         public static int? GetProcessingTimeRemain(this RequestQueryModel requestQueryModel)
@@ -683,8 +680,7 @@ namespace Requests.API.Application.Mappings
 
             // Compares calendar dates only and drops the sign. Example: a due date 2 days ahead
             // and one 2 days past both give 2.
-            var processingTime = Math.Abs((createdDate.AddDays(processingDeadline.Value).Date - DateTime.Now.Date).Days);
-            return processingTime;
+            return Math.Abs((createdDate.AddDays(processingDeadline.Value).Date - DateTime.Now.Date).Days);
         }
 
         private static (int? ProcessingTime, int? ProcessingTimeRemain, EProcessingDeadlineStatus)
@@ -753,14 +749,12 @@ namespace Requests.API.Application.Mappings
         /// </summary>
         public static Response MapResponseFromModel(Guid requestId, CreateResponseModel model, Guid userId)
         {
-            var response = new Response
+            return new Response
             {
                 RequestId = requestId,
                 ResponseBody = model.ResponseBody,
                 CreatedDate = DateTime.Now,
             };
-
-            return response;
         }
         public static ResponseModel ToModel(this Response response)
         {
@@ -912,14 +906,12 @@ namespace Requests.API.Application.Mappings
         /// </summary>
         public static StatusChange MapStatusChangeFromModel(this StatusChangeModel model, Guid userId)
         {
-            var statusChange = new StatusChange
+            return new StatusChange
             {
                 StatusId = model.StatusId,
                 CreatedDate = DateTime.Now,
                 StatusComment = model.StatusComment
             };
-
-            return statusChange;
         }
 
         public static StatusHistoryPagingModel ToStatusPagingModel(this IEnumerable<StatusChangeModel> models, int page, int items, int totalCount, StatusChangeColumns sort, SortDirection direction)

@@ -20,8 +20,7 @@ namespace Requests.API.Application.Services
 
         public async Task<List<string>> GetSupportedFileTypes()
         {
-            var fileTypes = await _fileRepository.GetSupportedFileTypes();
-            return fileTypes;
+            return await _fileRepository.GetSupportedFileTypes();
         }
     }
 }

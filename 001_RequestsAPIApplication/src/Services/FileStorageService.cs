@@ -31,9 +31,7 @@ namespace Requests.API.Application.Services
         {
             var uri = $"{_fileUrl}/api/file/{fileId}";
 
-            var response = await _httpClient.GetAsync(uri);
-
-            return response;
+            return await _httpClient.GetAsync(uri);
         }
 
         /// <summary>

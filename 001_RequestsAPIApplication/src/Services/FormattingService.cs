@@ -27,8 +27,7 @@ namespace Requests.API.Application.Services
             // yield null or throw on invalid JSON.
             var response = await _httpClient.GetAsync(url);
             var json = await response.Content.ReadAsStringAsync();
-            var model = JsonConvert.DeserializeObject<UniqueReferenceFormattingModel>(json);
-            return model;
+            return JsonConvert.DeserializeObject<UniqueReferenceFormattingModel>(json);
         }
         /// <summary>
         /// Same flow as the external formatting call, differing only in the final path segment.
@@ -39,8 +38,7 @@ namespace Requests.API.Application.Services
 
             var response = await _httpClient.GetAsync(url);
             var json = await response.Content.ReadAsStringAsync();
-            var model = JsonConvert.DeserializeObject<UniqueReferenceFormattingModel>(json);
-            return model;
+            return JsonConvert.DeserializeObject<UniqueReferenceFormattingModel>(json);
         }
     }
 }

@@ -38,9 +38,7 @@ namespace Requests.API.Application.Services
 
             // A non-success status yields an empty list rather than an exception, so callers
             // cannot tell "no locations" from a failed call.
-            var locationTreeIds = response.IsSuccessStatusCode ? JsonConvert.DeserializeObject<List<Guid>>(result) : new List<Guid>();
-
-            return locationTreeIds;
+            return response.IsSuccessStatusCode ? JsonConvert.DeserializeObject<List<Guid>>(result) : new List<Guid>();
         }
 
         public async Task<List<Guid>> GetChildrenIds(List<Guid> ids)
@@ -51,8 +49,7 @@ namespace Requests.API.Application.Services
 
             string result = await response.Content.ReadAsStringAsync();
 
-            var locationTreeIds = response.IsSuccessStatusCode ? JsonConvert.DeserializeObject<List<Guid>>(result) : new List<Guid>();
-            return locationTreeIds;
+            return response.IsSuccessStatusCode ? JsonConvert.DeserializeObject<List<Guid>>(result) : new List<Guid>();
         }
 
         public async Task<LocationModel> GetTopLocation()
@@ -89,9 +86,7 @@ namespace Requests.API.Application.Services
 
             string result = await response.Content.ReadAsStringAsync();
 
-            var locationIds = response.IsSuccessStatusCode ? JsonConvert.DeserializeObject<List<Guid>>(result) : new List<Guid>();
-
-            return locationIds;
+            return response.IsSuccessStatusCode ? JsonConvert.DeserializeObject<List<Guid>>(result) : new List<Guid>();
         }
 
         public async Task<List<LocationModel>> GetAllocations()
@@ -102,9 +97,7 @@ namespace Requests.API.Application.Services
 
             string result = await response.Content.ReadAsStringAsync();
 
-            var allocations = response.IsSuccessStatusCode ? JsonConvert.DeserializeObject<List<LocationModel>>(result) : new List<LocationModel>();
-
-            return allocations;
+            return response.IsSuccessStatusCode ? JsonConvert.DeserializeObject<List<LocationModel>>(result) : new List<LocationModel>();
         }
 
         public async Task<List<string>> GetLocationStrings(List<Guid> locationIds)
@@ -116,9 +109,7 @@ namespace Requests.API.Application.Services
 
             string result = await response.Content.ReadAsStringAsync();
 
-            var locationStrings = response.IsSuccessStatusCode ? JsonConvert.DeserializeObject<List<string>>(result) : new List<string>();
-
-            return locationStrings;
+            return response.IsSuccessStatusCode ? JsonConvert.DeserializeObject<List<string>>(result) : new List<string>();
         }
 
         /// <summary>
@@ -133,9 +124,7 @@ namespace Requests.API.Application.Services
             HttpResponseMessage response = await _httpClient.PostAsync(url, content);
             string result = await response.Content.ReadAsStringAsync();
 
-            var locationTreeIds = response.IsSuccessStatusCode ? JsonConvert.DeserializeObject<List<Guid>>(result) : new List<Guid>();
-
-            return locationTreeIds;
+            return response.IsSuccessStatusCode ? JsonConvert.DeserializeObject<List<Guid>>(result) : new List<Guid>();
         }
 
         public async Task<List<LocationLevelModel>> GetParentTreeLocation(List<Guid> locationIds)
@@ -146,9 +135,7 @@ namespace Requests.API.Application.Services
 
             string result = await response.Content.ReadAsStringAsync();
 
-            var locations = response.IsSuccessStatusCode ? JsonConvert.DeserializeObject<List<LocationLevelModel>>(result) : new List<LocationLevelModel>();
-
-            return locations;
+            return response.IsSuccessStatusCode ? JsonConvert.DeserializeObject<List<LocationLevelModel>>(result) : new List<LocationLevelModel>();
         }
 
         public async Task<Guid> GetNearestLocationMatchLocationPrison(Guid locationId)

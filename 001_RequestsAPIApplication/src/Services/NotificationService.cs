@@ -108,10 +108,8 @@ namespace Requests.API.Application.Services
             HttpResponseMessage response = await _httpClient.GetAsync(url);
             string result = await response.Content.ReadAsStringAsync();
             // A non-success status yields an empty list.
-            var notificationResponse = response.IsSuccessStatusCode ?
+            return response.IsSuccessStatusCode ?
                 JsonConvert.DeserializeObject<List<Guid>>(result) : new List<Guid>();
-
-            return notificationResponse;
         }
         #endregion
     }

@@ -93,8 +93,7 @@ namespace Requests.API.Application.Services
 
                 using StreamReader sr = new StreamReader(resource);
                 var json = sr.ReadToEnd();
-                var obj = JObject.Parse(json);
-                return obj;
+                return JObject.Parse(json);
             }
             catch (Exception e)
             {
@@ -127,8 +126,7 @@ namespace Requests.API.Application.Services
 
                 using StreamReader sr = new StreamReader(resource);
                 var json = sr.ReadToEnd();
-                var obj = JObject.Parse(json);
-                return obj;
+                return JObject.Parse(json);
             }
             catch (Exception e)
             {

@@ -43,9 +43,8 @@ namespace Requests.API.Application.Services
 
         private async Task<List<Request>> GetRequestsDueToProcessAsync()
         {
-            var requests = await this._requestRepository.GetRequestsDueToProcess()
+            return await this._requestRepository.GetRequestsDueToProcess()
                 .ToListAsync();
-            return requests;
         }
 
         /// <summary>

@@ -336,9 +336,8 @@ namespace Requests.Infrastructure.Repository
         public async Task<Category> GetArticleEntityDetails(Guid id)
         {
             // Checks IsDeleted explicitly rather than relying on a global query filter.
-            var result = await _context.Categories.Include(c => c.ParentCategory).Where(c => !c.IsDeleted)
+            return await _context.Categories.Include(c => c.ParentCategory).Where(c => !c.IsDeleted)
                 .FirstOrDefaultAsync(c => c.CategoryId == id);
-            return result;
         }
     }
 }
