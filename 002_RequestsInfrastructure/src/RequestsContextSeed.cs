@@ -80,38 +80,38 @@ namespace Requests.Infrastructure
             {
                 new AccessTime()
                 {
-                    Id = 0,
-                    Name = "Sunday".ToLowerInvariant()
+                    Id = (int)DayOfWeek.Sunday,
+                    Name = nameof(DayOfWeek.Sunday).ToLowerInvariant()
                 },
                 new AccessTime()
                 {
-                    Id = 1,
-                    Name = "Monday".ToLowerInvariant()
+                    Id = (int)DayOfWeek.Monday,
+                    Name = nameof(DayOfWeek.Monday).ToLowerInvariant()
                 },
                 new AccessTime()
                 {
-                    Id = 2,
-                    Name = "Tuesday".ToLowerInvariant()
+                    Id = (int)DayOfWeek.Tuesday,
+                    Name = nameof(DayOfWeek.Tuesday).ToLowerInvariant()
                 },
                 new AccessTime()
                 {
-                    Id = 3,
-                    Name = "Wednesday".ToLowerInvariant()
+                    Id = (int)DayOfWeek.Wednesday,
+                    Name = nameof(DayOfWeek.Wednesday).ToLowerInvariant()
                 },
                 new AccessTime()
                 {
-                    Id = 4,
-                    Name = "Thursday".ToLowerInvariant()
+                    Id = (int)DayOfWeek.Thursday,
+                    Name = nameof(DayOfWeek.Thursday).ToLowerInvariant()
                 },
                 new AccessTime()
                 {
-                    Id = 5,
-                    Name = "Friday".ToLowerInvariant()
+                    Id = (int)DayOfWeek.Friday,
+                    Name = nameof(DayOfWeek.Friday).ToLowerInvariant()
                 },
                 new AccessTime()
                 {
-                    Id = 6,
-                    Name = "Saturday".ToLowerInvariant()
+                    Id = (int)DayOfWeek.Saturday,
+                    Name = nameof(DayOfWeek.Saturday).ToLowerInvariant()
                 }
             };
         }

@@ -193,7 +193,7 @@ namespace Requests.Tests
             Assert.Equal(6, JArray.Parse(await alice.GetStringAsync("api/Requests/status/list")).Count);
 
             var id = await Create(await _api.ClientFor("dan"), SeededSubcategory("Library books"));
-            var closed = new JObject { ["statusId"] = "33333333-0000-0000-0000-000000000000", ["statusComment"] = "Done" };
+            var closed = new JObject { ["statusId"] = StatusHelper.StatusIdDict[StatusHelper.RequestStatus.Closed], ["statusComment"] = "Done" };
             Assert.Equal(HttpStatusCode.OK, (await Post(alice, $"api/StatusHistory/{id}/create", closed)).StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, (await Post(alice, $"api/StatusHistory/{Guid.NewGuid()}/create", closed)).StatusCode);
 

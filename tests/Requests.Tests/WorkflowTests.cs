@@ -198,7 +198,7 @@ namespace Requests.Tests
                 .Where(m => (string)m["Body"] == "Request {0} has reached its processing deadline." && JArray.Parse((string)m["Parameters"]).Single().ToString() == friendlyId)
                 .Select(m => (string)m["RecipientIds"].Single()).OrderBy(r => r).ToArray();
             var recipients = await Recipients();
-            Assert.Equal(new[] { "22222222-0000-0000-0000-000000000001", Bob.ToString(), Carol.ToString() }, recipients.Distinct());
+            Assert.Equal(new[] { Alice.ToString(), Bob.ToString(), Carol.ToString() }, recipients.Distinct());
 
             // The chat module sends them with the messaging module switched off as well.
             using (var chatOnly = _api.Factory.WithWebHostBuilder(b => b.ConfigureAppConfiguration(c => c.AddInMemoryCollection(new Dictionary<string, string> { ["Modules:Messaging:Active"] = "false" }))))

@@ -3,6 +3,7 @@ using Microsoft.Extensions.Logging;
 using Requests.API.Application.Abstractions;
 using Requests.Infrastructure.Abstractions;
 using Requests.Infrastructure.Entities;
+using Requests.Infrastructure.Models.Enums;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -75,9 +76,9 @@ namespace Requests.API.Application.Services
         {
             if (request.WorkflowResponses != null && request.WorkflowResponses.Any())
             {
-                // Only the lowest-step response with Status 0 is used, so only one group is
+                // Only the lowest-step response with Status None is used, so only one group is
                 // notified per request even if several are pending.
-                var workflowResponse = request.WorkflowResponses.OrderBy(r => r.Step).Where(r => r.Status == 0).FirstOrDefault();
+                var workflowResponse = request.WorkflowResponses.OrderBy(r => r.Step).Where(r => r.Status == WorkflowStatus.None).FirstOrDefault();
                 if (workflowResponse != null)
                 {
                     var groups = new List<Guid>

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using FluentValidation;
 using Requests.API.Application.Models;
+using Requests.Infrastructure.Models.Enums;
 
 namespace Requests.API.Application.Validations
 {
@@ -21,11 +22,11 @@ namespace Requests.API.Application.Validations
             RuleFor(x => x.FieldType)
                 .NotNull();
 
-            // Field types 4 and 5 must have at least one option; the cascade stops before checking
+            // Select fields must have at least one option; the cascade stops before checking
             // options when that fails.
             RuleFor(x => x.AdditionalFieldOptionModels)
                 .Cascade(CascadeMode.StopOnFirstFailure)
-                .NotEmpty().When(f => f.FieldType == 4 || f.FieldType == 5)
+                .NotEmpty().When(f => f.FieldType == (int)FieldType.SingleSelect || f.FieldType == (int)FieldType.MultiSelect)
                 .Must(HaveValidAdditionalFieldOptions());
         }
         /// <summary>

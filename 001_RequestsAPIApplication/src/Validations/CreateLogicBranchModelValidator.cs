@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using FluentValidation;
 using Requests.API.Application.Models;
+using Requests.Infrastructure.Models.Enums;
 
 namespace Requests.API.Application.Validations
 {
@@ -22,10 +23,10 @@ namespace Requests.API.Application.Validations
             RuleFor(x => x.FieldType)
                 .NotNull();
 
-            // Types 4 and 5 need options here too; the cascade stops on the first failure.
+            // Select fields need options here too; the cascade stops on the first failure.
             RuleFor(x => x.AdditionalFieldOptionModels)
                 .Cascade(CascadeMode.StopOnFirstFailure)
-                .NotEmpty().When(f => f.FieldType == 4 || f.FieldType == 5)
+                .NotEmpty().When(f => f.FieldType == (int)FieldType.SingleSelect || f.FieldType == (int)FieldType.MultiSelect)
                 .Must(HaveValidLogicBranchOptions());
         }
         private Func<IEnumerable<AdditionalFieldOptionModel>, bool> HaveValidLogicBranchOptions()

@@ -520,7 +520,7 @@ namespace Requests.API.Controllers
             try
             {
                 var userId = User.GetUserId();
-                string currentUserRole = User.IsInRole("staff") ? Role.staff : Role.inmate;
+                string currentUserRole = User.IsInRole(Role.staff) ? Role.staff : Role.inmate;
                 var locationIds = User.GetStaffLocationIds();
                 var hasRequestsConfidentialPermission = User.HasStaffPermission(StaffPermissions.RequestsConfidential);
                 _logger.LogInformation("---- User: {UserId} requested details of Request: {id}", userId, id);
